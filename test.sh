@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Installs what the build and the tests need, builds everything and runs the tests under Mono.
+# The runner's results go to TestResults/results.xml.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+packages=(mono-complete xvfb xauth)
+missing=()
+for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
+if [ ${#missing[@]} -gt 0 ]; then
+  sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
+  $sudo apt-get update
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y --no-install-recommends "${missing[@]}"
+fi
+
+dotnet build CAPI.slnx -c Release
+
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe"
+mkdir -p TestResults
+MONO_IOMAP=all xvfb-run -a mono "$runner" tests/CAPI.Tests/bin/Release/net48/CAPI.Tests.dll \
+  -parallel none -noshadow -xml TestResults/results.xml
