@@ -11,7 +11,7 @@ namespace CAPIDesktop.Extensions
         /// it. Read Only follows the flag, and the page limit allows up to 2147483646 pages of
         /// 65536 bytes.
         /// </summary>
-        public static SQLiteConnection OpenDatabase(string databasename, bool @readonly = false)
+        public static SQLiteConnection OpenDatabase(this string databasename, bool @readonly = false)
         {
             var readOnlyString = @readonly ? bool.TrueString : bool.FalseString;
             return new SQLiteConnection($"Data Source={databasename};Max Page Count=2147483646;Cache Size=268435456;Page Size=65536;Journal Mode=Off;Count Changes=Off;Read Only={readOnlyString};Enlist=N;")

@@ -35,7 +35,7 @@ namespace CAPIDesktop.Extensions
 
             // Convert from un-native to native byte-ordering if needed
             if ((!streamIsLittleEndian) && BitConverter.IsLittleEndian)
-                buffer = buffer.Reverse().ToArray();
+                buffer = Enumerable.Reverse(buffer).ToArray();
 
             return BitConverter.ToInt64(buffer, 0);
         }

@@ -8,6 +8,7 @@ using System.Management;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using CAPIDesktop.Extensions;
 using CAPIDesktop.Interfaces;
 using CAPIDesktop.Models.Domain;
 using CAPIDesktop.Models.Json;
@@ -215,7 +216,7 @@ namespace CAPIDesktop.Tasks
             var deviceManufacturer = "";
 
             using (var searcher = new ManagementObjectSearcher("SELECT Model, Manufacturer FROM Win32_ComputerSystem"))
-            using (var item = searcher.Get().Cast<ManagementObject>().FirstOrDefault())
+            using (var item = searcher.FirstOrDefaultRecord())
             {
                 // WMI may return no row, leaving model and manufacturer empty.
                 if (item != null)

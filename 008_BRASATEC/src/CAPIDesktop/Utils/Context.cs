@@ -4,6 +4,7 @@ using System.Linq;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using CAPIDesktop.Extensions;
 using CAPIDesktop.Interfaces;
 using CAPIDesktop.Models.Domain;
 
@@ -90,7 +91,7 @@ namespace CAPIDesktop.Utils
         {
             using (var searcher = new ManagementObjectSearcher(
                 "SELECT Caption, Version FROM Win32_OperatingSystem"))
-            using (var os = searcher.Get().Cast<ManagementObject>().FirstOrDefault())
+            using (var os = searcher.FirstOrDefaultRecord())
             {
                 if (os != null)
                 {
