@@ -210,7 +210,7 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 				};
 				using (client)
 				{
-					var response = await client.GetAsync("https://version.updates.example/health");
+					var response = await client.GetAsync(ConfigurationManager.AppSettings["HealthCheckUrl"] ?? "https://version.updates.example/health");
 					if (response.IsSuccessStatusCode)
 					{
 						var result = await response.Content.ReadAsStringAsync();
