@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
@@ -21,7 +22,7 @@ namespace CAPIDesktop.Tasks
     /// </summary>
     public class SettingsTasks : ISettingsTasks
     {
-        private const string uploadLogsUrl = "https://capiservices.example/v1.2/Logs/Upload";
+        private readonly string uploadLogsUrl = ConfigurationManager.AppSettings["UploadLogsUrl"] ?? "https://capiservices.example/v1.2/Logs/Upload";
         private readonly IContext context;
         private readonly ICapiDal capiDal;
         private readonly ICapiBridge capiBridge;
