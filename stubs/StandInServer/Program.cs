@@ -18,6 +18,7 @@ namespace StandInServer
 
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Handlers = new Dictionary<string, Action<HttpListenerContext>>
 		{
+			["/v1.2/Logs/Upload"] = LogServer.Upload,
 			["/health"] = VersionChecker.Health,
 			["/versions/check"] = VersionChecker.Check
 		};
