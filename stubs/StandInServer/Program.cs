@@ -19,7 +19,8 @@ namespace StandInServer
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Handlers = new Dictionary<string, Action<HttpListenerContext>>
 		{
 			["/health"] = VersionChecker.Health,
-			["/versions/check"] = VersionChecker.Check
+			["/versions/check"] = VersionChecker.Check,
+			["/capi.pl"] = ProjectServer.CapiPl
 		};
 
 		public static void Main(string[] args)

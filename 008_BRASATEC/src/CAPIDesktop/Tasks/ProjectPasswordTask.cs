@@ -66,7 +66,7 @@ namespace CAPIDesktop.Tasks
                 Password = Password
             };
 
-            var response = await restHandler.PostApiCall<VerifyPasswordApiRequest, VerifyPasswordApiResponse>(capiUrl, request).ConfigureAwait(false);
+            var response = await restHandler.PostApiCall<VerifyPasswordApiRequest, VerifyPasswordApiResponse>(capiUrl, request, false).ConfigureAwait(false);
 
             var result = new LoadProjectResult();
 

@@ -57,7 +57,7 @@ namespace CAPIDesktop.Tasks
                 Password = project.Password
             };
 
-            var response = await restHandler.PostApiCall<VerifyPasswordApiRequest, VerifyPasswordApiResponse>(capiUrl, request).ConfigureAwait(false);
+            var response = await restHandler.PostApiCall<VerifyPasswordApiRequest, VerifyPasswordApiResponse>(capiUrl, request, false).ConfigureAwait(false);
 
             // As when loading a project, only an explicit verify_password mismatch is treated as a
             // failure.
