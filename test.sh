@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete xvfb xauth gcc libsqlite3-0)
+packages=(mono-complete xvfb xauth gcc libsqlite3-0 perl libdbd-sqlite3-perl)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 command -v npm >/dev/null || missing+=(npm)

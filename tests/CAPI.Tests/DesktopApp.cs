@@ -26,6 +26,9 @@ namespace CAPI.Tests
         public static readonly ICapiBridge Bridge;
         private static readonly ScriptRecorder scripts = new ScriptRecorder(Console.Out);
 
+        /// <summary>Called with each script line as the app sends it, on the app's thread (which waits for it).</summary>
+        public static Action<string> OnScript;
+
         static DesktopApp()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Programs.NewFolder());
@@ -94,6 +97,7 @@ namespace CAPI.Tests
                     {
                         Lines.Add(line.ToString().TrimEnd('\r'));
                         line.Clear();
+                        OnScript?.Invoke(Lines[Lines.Count - 1]);
                         Monitor.PulseAll(Lines);
                     }
                     else

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -35,6 +36,30 @@ namespace CAPI.Tests
 
         public string Link => $"http://127.0.0.1:{Port}/{Project}";
 
+        /// <summary>The sample study on the server, on the device and what the server received for it.</summary>
+        public string Study => Path.Combine(Root, "projects", Project, "demo");
+        public string Local => Path.Combine(DesktopApp.Context.PathsProvider.FilesDirectory, "projects", Project, "demo");
+        public string Database => Path.Combine(Local, "admin", "demo.sqlite");
+        public string Received => Path.Combine(Root, "received", Project, "demo");
+
+        /// <summary>Adds the project and lists the surveys with the server's; returns the sample study's id.</summary>
+        public string AddStudy()
+        {
+            Page.Value("loadproject", new { projectlink = Link });
+            return (string)Page.Value("getsurveylist", new { manual_save = true }).Single(s => (string)s["project_link"] == Link)["id"];
+        }
+
+        /// <summary>Runs the SQL on the database and returns the first column of its rows.</summary>
+        public static List<long> Sql(string database, string sql)
+        {
+            var values = new List<long>();
+            using (var connection = new SQLiteConnection($"Data Source={database}").OpenAndReturn())
+            using (var reader = new SQLiteCommand(sql, connection).ExecuteReader())
+                while (reader.Read())
+                    values.Add(reader.GetInt64(0));
+            return values;
+        }
+
         public void Start()
         {
             _process = Programs.StartMono(Path.Combine(Programs.Output("stubs/StandInServer"), "StandInServer.exe"), $"--port {Port} --root {Root}");
@@ -47,7 +72,7 @@ namespace CAPI.Tests
 
         public void Stop()
         {
-            _process.Kill();
+            if (!_process.HasExited) _process.Kill();
             _process.WaitForExit();
         }
 
@@ -73,6 +98,13 @@ namespace CAPI.Tests
             var reply = DesktopApp.Execute(action, args);
             Assert.False((bool)reply["success"]);
             return (string)reply["error"];
+        }
+
+        /// <summary>Syncs the survey and returns its final status, or its error.</summary>
+        public static string Sync(string id)
+        {
+            var reply = DesktopApp.Execute("syncsurvey", new { survey_id = id });
+            return (string)((bool)reply["success"] ? reply["value"]["status"] : reply["error"]);
         }
 
         public static List<string> Links() => Value("getprojectlinks").Select(p => (string)p["link"]).ToList();

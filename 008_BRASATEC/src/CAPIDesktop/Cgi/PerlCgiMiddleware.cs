@@ -233,7 +233,7 @@ namespace CAPIDesktop.Cgi
             //Copy the headers from the Perl standard out into the response
             foreach (var line in httpParts)
             {
-                if (numBlanks > 1)
+                if (numBlanks > (Environment.NewLine == "\n" ? 0 : 1)) // Perl on Linux writes no extra \r, so there one blank line ends the headers.
                 {
                     break;
                 }
@@ -337,7 +337,7 @@ namespace CAPIDesktop.Cgi
         private ProcessStartInfo ConfigureProcessStartInfo(string processPath, string perlFileToExecute, IDictionary<string,string> environment)
         {
             var fileInfo = new FileInfo(perlFileToExecute);
-            var info = new ProcessStartInfo(processPath, fileInfo.Name);
+            var info = new ProcessStartInfo(processPath.Trim('"'), fileInfo.Name);
             foreach (var environmentVariable in environment)
             {
                 info.EnvironmentVariables[environmentVariable.Key] = environmentVariable.Value;

@@ -329,7 +329,7 @@ namespace CAPIDesktop.Tasks
             {
                 foreach (var serverFile in serverFiles)
                 {
-                    var localRelativePath = serverFile.Name.TrimStart('/').Replace('/', '\\');
+                    var localRelativePath = serverFile.Name.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
                     var localAbsolutePath = Path.Combine(study.LocalPath, localRelativePath);
                     if (!File.Exists(localAbsolutePath))
                     {
@@ -362,8 +362,8 @@ namespace CAPIDesktop.Tasks
         private async Task<bool> DownloadFile(StudyFile serverFile, Study study, Stream serverFileStream)
         {
             CapiTrace.WriteInfo($"Beginning download of file {serverFile.Name}.");
-            var localRelativePath = serverFile.Name.Replace('/', '\\').TrimStart('\\');
-            var cacheFilePath = Path.Combine(_context.PathsProvider.CacheDirectory, localRelativePath.Replace('\\', '_'));
+            var localRelativePath = serverFile.Name.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            var cacheFilePath = Path.Combine(_context.PathsProvider.CacheDirectory, localRelativePath.Replace(Path.DirectorySeparatorChar, '_'));
             var cacheGzipFilePath = cacheFilePath + ".gz";
             var destinationFilePath = Path.Combine(study.LocalPath, localRelativePath);
 

@@ -286,7 +286,8 @@ namespace CAPIDesktop.Utils
                 {
                     var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                     // 1 hour = 3,600,000 ms, which fits in int.
-                    stream.ReadTimeout = (int)UtilConstants.WebDownloadTimeout.TotalMilliseconds;  
+                    if (stream.CanTimeout)
+                        stream.ReadTimeout = (int)UtilConstants.WebDownloadTimeout.TotalMilliseconds;  
                     // Ownership of client, response and stream passes to the caller here.
                     return new NetworkStream(httpClient, response, stream);
                 }
