@@ -128,7 +128,7 @@ namespace CAPIDesktop.Forms
             fontCollection = new PrivateFontCollection();
             fontCollection.AddFontFile(localPath);
             fontFamily = fontCollection.Families.Single();
-            font = new Font(fontFamily, fontSize);
+            font = Type.GetType("Mono.Runtime") == null ? new Font(fontFamily, fontSize) : new Font(fontFamily.Name, fontSize); // Mono's libgdiplus draws no private font: there, the installed family of that name.
 
             btnClose.Font = font;
             // Replaces the designer's "Close" text with a glyph from the private font.

@@ -28,7 +28,7 @@ var Position = function(coords, timestamp)
 {
     if (coords)
     {
-        this.coords = new Coordinates(coords.latitude, coords.longitude, coords.altitude, coords.accuracy, coords.heading, coords.velocity, coords.altitudeAccuracy);
+        this.coords = new Coordinates(coords.latitude, coords.longitude, coords.altitude, coords.accuracy, coords.heading, coords.speed, coords.altitudeAccuracy);
     }
     else
     {
@@ -93,7 +93,7 @@ var BrasatecGeolocation = (function ()
             {
                 // Marshal to JavaScript PositionError object.
                 var csPositionError = JSON.parse(resultString);
-                var positionError = new PositionError(csPositionError.Code, csPositionError.Message);
+                var positionError = new PositionError(csPositionError.code, csPositionError.message);
                 callbackSet.error(positionError);
             }
         }
