@@ -20,7 +20,8 @@ namespace StandInServer
 		{
 			["/v1.2/Logs/Upload"] = LogServer.Upload,
 			["/health"] = VersionChecker.Health,
-			["/versions/check"] = VersionChecker.Check
+			["/versions/check"] = VersionChecker.Check,
+			["/capi.pl"] = ProjectServer.CapiPl
 		};
 
 		public static void Main(string[] args)
