@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Installs what the build and the tests need, builds everything and runs the tests under Mono.
-# The runner's results go to TestResults/results.xml.
+# The runner's results go to TestResults/results.xml. The tests run under Xvfb with openbox as the window
+# manager: without one, a window cannot be minimised or restored.
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete xvfb xauth gcc libsqlite3-0)
+packages=(mono-complete xvfb xauth gcc libsqlite3-0 openbox)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 command -v npm >/dev/null || missing+=(npm)
@@ -18,5 +19,5 @@ dotnet build CAPI.slnx -c Release
 
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe"
 mkdir -p TestResults
-MONO_IOMAP=all xvfb-run -a mono "$runner" tests/CAPI.Tests/bin/Release/net48/CAPI.Tests.dll \
-  -parallel none -noshadow -xml TestResults/results.xml
+MONO_IOMAP=all xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono "$@"' sh "$runner" \
+  tests/CAPI.Tests/bin/Release/net48/CAPI.Tests.dll -parallel none -noshadow -xml TestResults/results.xml
