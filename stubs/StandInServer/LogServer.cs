@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -18,13 +17,9 @@ namespace StandInServer
 	{
 		public static void Upload(HttpListenerContext context)
 		{
-			JObject upload;
-			using (var reader = new StreamReader(context.Request.InputStream))
-				upload = JObject.Parse(reader.ReadToEnd());
-			var data = Decode((string)upload["data"]);
-			string checksum;
-			using (var sha256 = SHA256.Create())
-				checksum = Encode(sha256.ComputeHash(data));
+			var upload = Program.ReadJson(context);
+			var data = Program.Decode((string)upload["data"]);
+			var checksum = Program.Encode(Program.Sha256(data));
 			if (checksum != (string)upload["checksum"])
 			{
 				Answer(context, false, $"The checksum {upload["checksum"]} does not match the data's {checksum}.");
@@ -44,13 +39,5 @@ namespace StandInServer
 
 		private static void Answer(HttpListenerContext context, bool result, string error) =>
 			Program.Reply(context, 200, JsonConvert.SerializeObject(new { result, error }), "application/json");
-
-		private static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-		private static byte[] Decode(string text)
-		{
-			text = text.Replace('-', '+').Replace('_', '/');
-			return Convert.FromBase64String(text.PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
-		}
 	}
 }

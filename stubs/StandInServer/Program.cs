@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
+using Newtonsoft.Json.Linq;
 
 namespace StandInServer
 {
@@ -59,6 +61,27 @@ namespace StandInServer
 			context.Response.StatusCode = status;
 			context.Response.ContentType = contentType;
 			context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+		}
+
+		public static JObject ReadJson(HttpListenerContext context)
+		{
+			using (var reader = new StreamReader(context.Request.InputStream))
+				return JObject.Parse(reader.ReadToEnd());
+		}
+
+		public static byte[] Sha256(byte[] data)
+		{
+			using (var sha256 = SHA256.Create())
+				return sha256.ComputeHash(data);
+		}
+
+		/// <summary>Base64url without padding, as the app encodes data and checksums.</summary>
+		public static string Encode(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+		public static byte[] Decode(string text)
+		{
+			text = text.Replace('-', '+').Replace('_', '/');
+			return Convert.FromBase64String(text + new string('=', (4 - text.Length % 4) % 4));
 		}
 
 		private static void ServeFile(HttpListenerContext context)

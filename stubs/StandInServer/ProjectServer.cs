@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 
 namespace StandInServer
@@ -25,9 +24,7 @@ namespace StandInServer
 	{
 		public static void CapiPl(HttpListenerContext context)
 		{
-			JObject request;
-			using (var reader = new StreamReader(context.Request.InputStream))
-				request = JObject.Parse(reader.ReadToEnd());
+			var request = Program.ReadJson(context);
 			var action = (string)request["action"];
 			Console.WriteLine($"  {action} {request["sub_directory"] ?? request["study_path"]}");
 
@@ -122,7 +119,7 @@ namespace StandInServer
 					{
 						["name"] = f.Substring(study.Length + 1).Replace('\\', '/'),
 						["size"] = new FileInfo(f).Length,
-						["checksum"] = Encode(Sha256(File.ReadAllBytes(f)))
+						["checksum"] = Program.Encode(Program.Sha256(File.ReadAllBytes(f)))
 					}))
 			};
 		}
@@ -154,10 +151,10 @@ namespace StandInServer
 			var held = File.Exists(part) ? new FileInfo(part).Length : 0;
 			if (request["data"] != null)
 			{
-				var data = Decode((string)request["data"]);
+				var data = Program.Decode((string)request["data"]);
 				if ((long)request["offset"] != held)
 					return Error($"The upload is at offset {held}, not {request["offset"]}.");
-				if (data.Length != (long)request["length"] || Encode(Sha256(data)) != (string)request["checksum"])
+				if (data.Length != (long)request["length"] || Program.Encode(Program.Sha256(data)) != (string)request["checksum"])
 					return Error("The chunk's length or checksum does not match its data.");
 				using (var file = new FileStream(part, FileMode.Append))
 					file.Write(data, 0, data.Length);
@@ -166,8 +163,8 @@ namespace StandInServer
 			if (request["finalize"] == null && request["last"]?.Value<bool>() != true)
 				return new JObject();
 
-			var header = Decode((string)request["sqlite_header"]);
-			if (held != (long)(request["final_length"] ?? request["length"]) || Encode(Sha256(header)) != (string)request["sqlite_header_checksum"])
+			var header = Program.Decode((string)request["sqlite_header"]);
+			if (held != (long)(request["final_length"] ?? request["length"]) || Program.Encode(Program.Sha256(header)) != (string)request["sqlite_header_checksum"])
 				return Error("The upload's length or SQLite header does not match.");
 			var sqlite = part.Replace(".part", ".sqlite");
 			using (var database = File.Create(sqlite))
@@ -202,21 +199,6 @@ namespace StandInServer
 			Path.Combine(ReceivedFolder(request), (((string)request["action"]).StartsWith("study_backup") ? "backup-" : "") + request["version"] + ".part");
 
 		private static JObject Error(string error) => new JObject { ["result"] = false, ["error"] = error };
-
-		private static byte[] Sha256(byte[] data)
-		{
-			using (var sha256 = SHA256.Create())
-				return sha256.ComputeHash(data);
-		}
-
-		/// <summary>Base64url without padding, as the app encodes data and checksums.</summary>
-		private static string Encode(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-		private static byte[] Decode(string text)
-		{
-			text = text.Replace('-', '+').Replace('_', '/');
-			return Convert.FromBase64String(text + new string('=', (4 - text.Length % 4) % 4));
-		}
 
 		private static void Answer(HttpListenerContext context, JObject answer) =>
 			Program.Reply(context, 200, answer.ToString(), "application/json");
