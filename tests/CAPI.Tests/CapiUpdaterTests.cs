@@ -17,8 +17,7 @@ namespace CAPI.Tests
         {
             Directory.CreateDirectory(Path.Combine(_root, "files"));
             File.Copy(Path.Combine(Programs.Output("stubs/FakeInstaller"), "FakeInstaller.exe"), Path.Combine(_root, "files", "Setup-2.0.0.exe"));
-            _server = Programs.StartMono(Path.Combine(Programs.Output("stubs/StandInServer"), "StandInServer.exe"),
-                $"--port {new Uri(_url).Port} --root {_root}");
+            _server = Programs.StartStandInServer(new Uri(_url).Port, _root);
         }
 
         public void Dispose() => _server.Kill();

@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -62,12 +61,7 @@ namespace CAPI.Tests
 
         public void Start()
         {
-            _process = Programs.StartMono(Path.Combine(Programs.Output("stubs/StandInServer"), "StandInServer.exe"), $"--port {Port} --root {Root}");
-            Assert.True(Programs.WaitFor(() =>
-            {
-                try { using (new TcpClient("127.0.0.1", Port)) return true; }
-                catch (SocketException) { return false; }
-            }));
+            _process = Programs.StartStandInServer(Port, Root);
         }
 
         public void Stop()

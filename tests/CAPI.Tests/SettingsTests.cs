@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using Autofac;
 using CAPIDesktop.Interfaces;
@@ -58,11 +57,10 @@ namespace CAPI.Tests
         {
             var root = Programs.NewFolder();
             var port = new Uri(ConfigurationManager.AppSettings["UploadLogsUrl"]).Port;
-            var server = Programs.StartMono(Path.Combine(Programs.Output("stubs/StandInServer"), "StandInServer.exe"), $"--port {port} --root {root}");
+            var server = Programs.StartStandInServer(port, root);
             var log = DesktopApp.Log;
             try
             {
-                Assert.True(Programs.WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }));
                 var marker = LogMessage("Warning", Guid.NewGuid().ToString());
                 var hides = HideCount;
                 Assert.Equal("The logs have been uploaded successfully.", (string)DesktopApp.Execute("sendlogs", LogsArgs)["value"]);
