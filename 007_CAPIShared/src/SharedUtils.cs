@@ -26,7 +26,7 @@ namespace CAPI.Shared {
 		/// Finds three or four dot-separated number groups anywhere in the text.
 		/// </summary>
 		private static readonly Regex versionFinder = new Regex(
-			@"\d+\.\d+\.\d+(.\d+)?",
+			@"\d+\.\d+\.\d+(\.\d+)?",
 			RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 	}
 }

@@ -12,7 +12,7 @@ namespace CAPI.Tests
     /// <summary>The feed based update service (001) under mono-service, against a feed served here.</summary>
     public class AutoUpdateServiceTests : IDisposable
     {
-        private const string Installer = "Setup-2.0.0.exe";
+        private const string Installer = "Setup-2.0.0-1.exe"; // a build number after a dash is not a version part
         private readonly string _feed = Programs.NewFolder();
         private readonly string _url;
         private readonly string _checksum;

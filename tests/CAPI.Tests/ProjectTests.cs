@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using CAPIDesktop.Utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -34,6 +36,14 @@ namespace CAPI.Tests
                 Assert.Equal(Loaded, Page.Value("projectpassword", new { projectlink = locked.Link, password = "secret", isprojectload = true }).ToString());
                 Assert.Contains(locked.Link, Page.Links());
 
+                // A bad call gets one reply; a 404 names the host's first label, and the queue moves on.
+                var key = Guid.NewGuid().ToString("n");
+                DesktopApp.Bridge.Execute("getsurveylist", key, "not json");
+                Assert.StartsWith("Invalid data sent: ", (string)DesktopApp.Reply(key)["error"]);
+                Assert.Single(DesktopApp.Scripts, l => l.Contains(key));
+                Assert.Equal("Unknown action 'nosuch'", Page.Error("nosuch"));
+                Assert.StartsWith("The project <span class=\"sans_bold\">localhost</span> cannot be found on the server.", Page.Error("projectpassword",
+                    new { projectlink = $"http://localhost:{PortSingleton.Port}/demo", password = "x", isprojectload = false }));
                 Assert.Equal("Please enter a complete project link.", Page.Error("loadproject", new { projectlink = "" }));
                 Assert.Equal("Project links may only start with http or https.", Page.Error("loadproject", new { projectlink = "ftp://127.0.0.1/x" }));
                 Assert.Equal("An error occurred while communicating with the server.",

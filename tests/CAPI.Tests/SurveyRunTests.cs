@@ -75,17 +75,14 @@ namespace CAPI.Tests
         private static string Post(ProjectServerRun server, string form) => new HttpClient().PostAsync(Survey(server),
             new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded")).Result.Content.ReadAsStringAsync().Result;
 
-        /// <summary>Runs the survey as the page does and returns its window once open (from the output folder, as the README starts the app).</summary>
+        /// <summary>Runs the survey as the page does and returns its window once open.</summary>
         private static SurveyForm Open(string id, out string key)
         {
             var callbackKey = key = Guid.NewGuid().ToString("n");
-            var directory = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Task.Run(() => DesktopApp.Bridge.Execute("runsurvey", callbackKey, JsonConvert.SerializeObject(new { survey_id = id })));
             SurveyForm form = null;
             Assert.True(Programs.WaitFor(() => (form = (SurveyForm)DesktopApp.MainForm.Invoke(new Func<SurveyForm>(() =>
                 Application.OpenForms.OfType<SurveyForm>().FirstOrDefault()))) != null));
-            Environment.CurrentDirectory = directory;
             return form;
         }
 

@@ -35,11 +35,15 @@ namespace CAPIDesktop.Cordova
 
         public void LaunchStudy(Study study)
         {
-            // RunningStudy is set only while UiHost.LaunchStudy runs. If that call throws,
-            // RunningStudy is not cleared.
             _context.RunningStudy = study;
-            UiHost.LaunchStudy(study);
-            _context.RunningStudy = null;
+            try
+            {
+                UiHost.LaunchStudy(study);
+            }
+            finally
+            {
+                _context.RunningStudy = null;
+            }
         }
 
 
@@ -173,9 +177,10 @@ namespace CAPIDesktop.Cordova
 
                     case "getsurveylist":
                         var listArgs = DeserializeArgs<GetSurveyListArgs>(args, callbackKey);
-                        // There is no null check here. If the args fail to parse, an error is sent
-                        // and then a NullReferenceException sends a second, generic error.
-                        ScheduleTask(_taskGenerator.CreateSurveyListTask(callbackKey, listArgs.ShouldSync));
+                        if (listArgs != null)
+                        {
+                            ScheduleTask(_taskGenerator.CreateSurveyListTask(callbackKey, listArgs.ShouldSync));
+                        }
                         break;
 
                     case "syncsurvey":
@@ -230,25 +235,25 @@ namespace CAPIDesktop.Cordova
                         break;
                     case "logmessage":
                         var logMessageArgs = DeserializeArgs<LogMessageArgs>(args, callbackKey);
-                        // There is no null check here, so args that fail to parse reach the
-                        // generic catch after their error has already been sent.
-                        switch (logMessageArgs.LogLevel)
+                        if (logMessageArgs != null)
                         {
-                            case JavaScriptLogLevel.Warning:
-                                CapiTrace.WriteWarning("Logging warning from JavaScript: " + logMessageArgs.Message);
-                                break;
-                            case JavaScriptLogLevel.Error:
-                                CapiTrace.WriteError("Logging error from JavaScript: " + logMessageArgs.Message);
-                                break;
-                            case JavaScriptLogLevel.Info:
-                            default:
-                                CapiTrace.WriteInfo("Logging info from JavaScript: " + logMessageArgs.Message);
-                                break;
+                            switch (logMessageArgs.LogLevel)
+                            {
+                                case JavaScriptLogLevel.Warning:
+                                    CapiTrace.WriteWarning("Logging warning from JavaScript: " + logMessageArgs.Message);
+                                    break;
+                                case JavaScriptLogLevel.Error:
+                                    CapiTrace.WriteError("Logging error from JavaScript: " + logMessageArgs.Message);
+                                    break;
+                                case JavaScriptLogLevel.Info:
+                                default:
+                                    CapiTrace.WriteInfo("Logging info from JavaScript: " + logMessageArgs.Message);
+                                    break;
+                            }
                         }
                         break;
                     default:
-                        // This message has no closing quote after the action name.
-                        SendError(callbackKey, "Unknown action '" + action);
+                        SendError(callbackKey, "Unknown action '" + action + "'");
                         break;
                 }
             }

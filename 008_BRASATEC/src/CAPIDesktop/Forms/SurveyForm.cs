@@ -121,10 +121,9 @@ namespace CAPIDesktop.Forms
 
         private void InitializeCloseButton()
         {
-            // The path is relative to the current directory, not the executable's folder.
             // AddFontFile throws if the file is missing, and Single throws unless the file holds
             // exactly one family.
-            var localPath = Path.Combine(new[] { Environment.CurrentDirectory, "www", "font-awesome-4.4.0", "fonts", "FontAwesome-webfont.ttf" });
+            var localPath = Path.Combine(new[] { context.PathsProvider.AppUiDirectory, "font-awesome-4.4.0", "fonts", "FontAwesome-webfont.ttf" });
             fontCollection = new PrivateFontCollection();
             fontCollection.AddFontFile(localPath);
             fontFamily = fontCollection.Families.Single();

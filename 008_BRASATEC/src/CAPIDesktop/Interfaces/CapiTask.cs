@@ -49,8 +49,8 @@ namespace CAPIDesktop.Interfaces
                     // Exception handling for not found GeneralTask
                     var uri = new Uri(e.Url);
                     // Takes the first label of the host as the project name, for example myproj
-                    // from myproj.example.com. This throws if the host has no dot.
-                    string projectLink = uri.Host.Substring(0, uri.Host.IndexOf('.'));
+                    // from myproj.example.com.
+                    string projectLink = uri.Host.Split('.')[0];
 
                     errorMsg = $"The project <span class=\"sans_bold\">{projectLink}</span> cannot be found on the server. If this project is no longer needed, you may want to remove it from your device.";
                 }
