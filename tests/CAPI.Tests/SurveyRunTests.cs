@@ -28,10 +28,15 @@ namespace CAPI.Tests
                 var survey = Open(id, out var key);
                 Assert.Contains("What is your name?", new HttpClient().GetStringAsync(Survey(server) + "?hid_studyname=demo&hid_pagenum=0").Result);
                 Assert.Contains("Respondent 1 is stored.", Post(server, "hid_studyname=demo&hid_start=1&name=Ann&city=Rome"));
+                Post(server, "hid_studyname=demo&hid_start=1&name=Bob");
                 Assert.DoesNotContain(DesktopApp.Scripts, l => l.Contains(key));
                 Close(survey);
                 Assert.Equal("{}", DesktopApp.Reply(key)["value"].ToString());
                 Assert.Equal(1, (int)Page.Value("getsurveyinfo", new { survey_id = id })["completes"]);
+
+                // Survey files of 9.4.0: closing logs admin.pl's survey log, here the page posted without an answer.
+                // Waiting for it also keeps the project's removal from racing the log call.
+                Assert.True(Programs.WaitFor(() => DesktopApp.Log.Contains("Survey closing - error API log entry: Time = ") && DesktopApp.Log.Contains("Respondent 2 did not answer city.")));
             }
         }
 
@@ -40,7 +45,10 @@ namespace CAPI.Tests
         {
             using (var server = new ProjectServerRun())
             {
+                // Survey files before 9.4.0: closing logs admin/error_log.cgi and deletes it.
                 var id = server.AddStudy();
+                var admin = Path.Combine(server.Study, "cgi-bin", "admin.pl");
+                File.WriteAllText(admin, File.ReadAllText(admin).Replace("# Ver 9_4_0", "# Ver 9_3_0"));
                 Assert.Equal("ready", Page.Sync(id));
                 var survey = Open(id, out var key);
 
@@ -52,20 +60,10 @@ namespace CAPI.Tests
                 survey.GetLocation("k2", false, 0);
                 Assert.Equal("45.5 9.25 1.5\n2 Location services are disabled on this device.\n", Node(position, Callback("k2")));
 
-                // Survey files of 9.4.0: closing logs admin.pl's survey log, here a page posted without an answer.
-                Post(server, "hid_studyname=demo&hid_start=1&name=Ann");
-                Close(survey);
-                DesktopApp.Reply(key);
-                Assert.True(Programs.WaitFor(() => DesktopApp.Log.Contains("Survey closing - error API log entry: Time = ") && DesktopApp.Log.Contains("Respondent 1 did not answer city.")));
-
-                // Survey files before 9.4.0: closing logs admin/error_log.cgi and deletes it.
-                var admin = Path.Combine(server.Study, "cgi-bin", "admin.pl");
-                File.WriteAllText(admin, File.ReadAllText(admin).Replace("# Ver 9_4_0", "# Ver 9_3_0"));
-                Assert.Equal("ready", Page.Sync(id));
                 var errorLog = Path.Combine(server.Local, "admin", "error_log.cgi");
                 File.WriteAllText(errorLog, "engine error " + key);
-                Close(Open(id, out var key2));
-                DesktopApp.Reply(key2);
+                Close(survey);
+                DesktopApp.Reply(key);
                 Assert.True(Programs.WaitFor(() => !File.Exists(errorLog) && DesktopApp.Log.Contains("Survey closing - error_log.cgi: engine error " + key)));
             }
         }
