@@ -17,7 +17,12 @@ fi
 
 dotnet build CAPI.slnx -c Release
 
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe"
+# The runner runs from the tests' folder with their config and no AppDomain of its own: under Mono, unloading
+# one now and then hangs the runner when it ends.
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452"
+tests=tests/CAPI.Tests/bin/Release/net48
+cp "$runner"/xunit.console.exe "$runner"/xunit.runner.*.dll "$tests"/
+cp "$tests"/CAPI.Tests.dll.config "$tests"/xunit.console.exe.config
 mkdir -p TestResults
-MONO_IOMAP=all xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono "$@"' sh "$runner" \
-  tests/CAPI.Tests/bin/Release/net48/CAPI.Tests.dll -parallel none -noshadow -xml TestResults/results.xml
+MONO_IOMAP=all xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono "$@"' sh "$tests"/xunit.console.exe \
+  "$tests"/CAPI.Tests.dll -parallel none -noshadow -noappdomain -xml TestResults/results.xml
