@@ -59,12 +59,18 @@ namespace CAPI.Tests
         public static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 
-        /// <summary>Runs a page's call through the bridge and returns its final reply.</summary>
+        /// <summary>
+        /// Runs a page's call through the bridge and returns its final reply, once its task has left the queue
+        /// (a task replies before it ends, and a sync sent while one is still queued is dropped).
+        /// </summary>
         public static JObject Execute(string action, object args = null)
         {
             var callbackKey = Guid.NewGuid().ToString("n");
             Bridge.Execute(action, callbackKey, JsonConvert.SerializeObject(args ?? new { }));
-            return Reply(callbackKey);
+            var reply = Reply(callbackKey);
+            if (!Programs.WaitFor(() => !Bridge.HasTask(t => t.CallbackKey == callbackKey)))
+                throw new TimeoutException("Task still queued for " + callbackKey);
+            return reply;
         }
 
         /// <summary>The final reply sent for callbackKey, waiting for it up to a minute.</summary>
