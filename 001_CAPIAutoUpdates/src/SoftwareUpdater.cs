@@ -32,6 +32,7 @@ namespace CAPI.AutoUpdates
         private readonly Version _currentVersion;
 
         private readonly Timer _timer;
+        private int _checking;
 
         public CAPIAutoUpdater()
         {
@@ -61,8 +62,9 @@ namespace CAPI.AutoUpdates
             if (!string.IsNullOrEmpty(intervalString))
             {
                 // A bare number parses as days, so "3" means three days and "03:00:00" means three
-                // hours. Text that cannot be parsed falls back to the default.
-                if (!TimeSpan.TryParse(intervalString, out _updateInterval))
+                // hours. Text that cannot be parsed, or an interval longer than the timer takes
+                // (about 24.8 days), falls back to the default.
+                if (!TimeSpan.TryParse(intervalString, out _updateInterval) || _updateInterval.TotalMilliseconds > int.MaxValue)
                 {
                     _updateInterval = Constants.DefaultUpdateInterval;
                 }
@@ -110,7 +112,17 @@ namespace CAPI.AutoUpdates
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            CheckForUpdates();
+            // A tick that comes while the last check still runs is skipped, so two checks never
+            // share the installer file.
+            if (System.Threading.Interlocked.Exchange(ref _checking, 1) == 1) return;
+            try
+            {
+                CheckForUpdates();
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _checking, 0);
+            }
         }
 
         private void CheckForUpdates()
@@ -132,9 +144,9 @@ namespace CAPI.AutoUpdates
                         if (!string.IsNullOrEmpty(_tempFilePath))
                         {
                             // A cached file is checked against the current feed checksum. If the
-                            // feed now lists another build, the old file is deleted and downloaded
-                            // again.
-                            if (!DownloadedUpdateIsValid(updateSchema.Checksum))
+                            // feed now lists another build, or the file is gone from the temp
+                            // folder, it is deleted and downloaded again.
+                            if (!File.Exists(_tempFilePath) || !DownloadedUpdateIsValid(updateSchema.Checksum))
                             {
                                 File.Delete(_tempFilePath);
                                 _tempFilePath = null;
@@ -191,7 +203,7 @@ namespace CAPI.AutoUpdates
                             {
                                 EventLog.WriteEntry("Installing update.", EventLogEntryType.Information);
 
-                                StartSilentInstall();
+                                StartSilentInstall()?.Dispose();
                             }
                         }
 

@@ -53,9 +53,9 @@ namespace CAPI.ServiceManager
             using (var serviceController = new ServiceController(SharedUtils.WindowsServiceName))
             {
                 serviceController.Start();
-                // WaitForStatus has no timeout here, so this blocks until the service reports
-                // Running.
-                serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                // A service that does not report Running within 30 seconds makes WaitForStatus
+                // throw instead of blocking forever.
+                serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
         }
 

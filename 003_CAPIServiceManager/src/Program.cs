@@ -51,9 +51,9 @@ namespace CAPI.ServiceManager
             using (var controller = new ServiceController(SharedUtils.WindowsServiceName))
             {
                 controller.Start();
-                // WaitForStatus has no timeout here, so this blocks until the service reports
-                // Running.
-                controller.WaitForStatus(ServiceControllerStatus.Running);
+                // A service that does not report Running within 30 seconds makes WaitForStatus
+                // throw instead of blocking forever.
+                controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
         }
 

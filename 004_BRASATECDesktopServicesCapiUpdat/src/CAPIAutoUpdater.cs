@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using BRASATEC.Web.VersionChecker.DesktopClient.Core;
@@ -25,6 +26,8 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 		// We run on an interval using a timer.
 		private readonly Timer _timer;
 		private string _tempFilePath;
+		// 1 while a check runs, so that a tick coming meanwhile is skipped.
+		private int _checking;
 
 		public CAPIAutoUpdater()
 		{
@@ -47,9 +50,10 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 			var intervalString = ConfigurationManager.AppSettings["UpdateInterval"];
 			if (!string.IsNullOrEmpty(intervalString))
 			{
-				if (!TimeSpan.TryParse(intervalString, out _updateInterval))
+				if (!TimeSpan.TryParse(intervalString, out _updateInterval) || _updateInterval.TotalMilliseconds > int.MaxValue)
 				{
-					// If we failed to parse the string, fail back to the default interval.
+					// If we failed to parse the string, or it is longer than the timer takes (about
+					// 24.8 days), fail back to the default interval.
 					_updateInterval = Constants.DefaultUpdateInterval;
 				}
 			}
@@ -97,6 +101,8 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 
 		private async void Timer_Elapsed(object sender, ElapsedEventArgs e)
 		{
+			if (Interlocked.Exchange(ref _checking, 1) == 1)
+				return;
 			var logBuilder = new StringBuilder();
 			logBuilder.AppendLine("Beginning update check.");
 			try
@@ -106,11 +112,11 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 				{
 					logBuilder.AppendLine("Internet connection is available.");
 
-					var versionCheckerClient = new VersionCheckerClient(
-						new HttpClient
-						{
-							BaseAddress = new Uri(_versionCheckerUrl)
-						});
+					using var versionCheckerHttpClient = new HttpClient
+					{
+						BaseAddress = new Uri(_versionCheckerUrl)
+					};
+					var versionCheckerClient = new VersionCheckerClient(versionCheckerHttpClient);
 
 					logBuilder.AppendLine("Sending request to version checker.");
 					var response = await versionCheckerClient.CheckForUpdateAsync(
@@ -193,6 +199,7 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 			finally
 			{
 				logBuilder.AppendLine("Ending update check.");
+				Interlocked.Exchange(ref _checking, 0);
 				EventLog.WriteEntry(logBuilder.ToString(), EventLogEntryType.Information);
 			}
 		}

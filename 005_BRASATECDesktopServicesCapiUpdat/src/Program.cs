@@ -75,9 +75,9 @@ namespace BRASATEC.Desktop.Services.CapiUpdater.Installer
             using (var sc = new ServiceController("OfflineSurveysAutoUpdate"))
             {
                 sc.Start();
-                // WaitForStatus has no timeout here, so a service that never reaches Running
-                // blocks the installer indefinitely.
-                sc.WaitForStatus(ServiceControllerStatus.Running);
+                // A service that does not reach Running within 30 seconds makes WaitForStatus
+                // throw, so the failure is logged and reported instead of blocking forever.
+                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
 
             EventLog.WriteEntry("OfflineSurveysAutoUpdate", "Service installed and started successfully.", EventLogEntryType.Information);

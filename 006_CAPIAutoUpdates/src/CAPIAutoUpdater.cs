@@ -42,6 +42,10 @@ namespace CAPI.AutoUpdates
         /// </summary>
         private System.Timers.Timer timer;
         /// <summary>
+        /// 1 while an update check runs, so that a tick coming meanwhile is skipped
+        /// </summary>
+        private int checking;
+        /// <summary>
         /// Container for the service's components
         /// </summary>
         private IContainer components;
@@ -73,7 +77,8 @@ namespace CAPI.AutoUpdates
 
             if (!string.IsNullOrEmpty(configInterval))
             {
-                if (!TimeSpan.TryParse(configInterval, out updateInterval))
+                // An interval longer than the timer takes (about 24.8 days) also gets the default
+                if (!TimeSpan.TryParse(configInterval, out updateInterval) || updateInterval.TotalMilliseconds > int.MaxValue)
                 {
                     updateInterval = Constants.DefaultUpdateInterval;
                 }
@@ -136,7 +141,15 @@ namespace CAPI.AutoUpdates
         /// </summary>
         private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            CheckForUpdates();
+            if (System.Threading.Interlocked.Exchange(ref checking, 1) == 1) return;
+            try
+            {
+                CheckForUpdates();
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref checking, 0);
+            }
         }
 
         /// <summary>
@@ -163,8 +176,8 @@ namespace CAPI.AutoUpdates
                         // Check if the update file has already been downloaded to the temp folder
                         if (!string.IsNullOrEmpty(tempFilePath))
                         {
-                            // Check if the update file is still valid (newer than what is currently installed)
-                            if (!DownloadedUpdateIsValid(schema.Checksum))
+                            // Check if the update file is still there and valid (newer than what is currently installed)
+                            if (!File.Exists(tempFilePath) || !DownloadedUpdateIsValid(schema.Checksum))
                             {
                                 File.Delete(tempFilePath);
                                 tempFilePath = null;
@@ -203,7 +216,7 @@ namespace CAPI.AutoUpdates
                     if (!AppIsRunning())
                     {
                         EventLog.WriteEntry("Installing update.", EventLogEntryType.Information);
-                        StartSilentInstall();
+                        StartSilentInstall()?.Dispose();
                     }
                     else
                     {

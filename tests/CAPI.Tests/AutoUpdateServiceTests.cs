@@ -54,7 +54,7 @@ namespace CAPI.Tests
                 Assert.False(File.Exists(Path.Combine(service.Folder, "tmp", "Offline Surveys", Installer)));
                 Assert.False(File.Exists(service.InstallerArgs));
 
-                // While OfflineSurveys runs, the installer waits.
+                // While OfflineSurveys runs, the installer waits; one that the temp folder's cleanup removes is downloaded again.
                 var app = Path.Combine(service.Folder, "OfflineSurveys");
                 File.Copy("/bin/sleep", app);
                 using (var running = Process.Start(app, "60"))
@@ -62,6 +62,7 @@ namespace CAPI.Tests
                     WriteFeed("2.0.0", _checksum);
                     i = service.Entry("App is already running, waiting to apply update.", i);
                     Assert.False(File.Exists(service.InstallerArgs));
+                    File.Delete(Path.Combine(service.Folder, "tmp", "Offline Surveys", Installer));
                     running.Kill();
                 }
                 service.Entry("Installing update.", i);
