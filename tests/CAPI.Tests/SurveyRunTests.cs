@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CAPIDesktop.Forms;
+using CAPIDesktop.Models.Domain;
 using CAPIDesktop.Utils;
 using CefSharp;
 using Newtonsoft.Json;
@@ -30,13 +31,20 @@ namespace CAPI.Tests
                 Assert.Contains("Respondent 1 is stored.", Post(server, "hid_studyname=demo&hid_start=1&name=Ann&city=Rome"));
                 Post(server, "hid_studyname=demo&hid_start=1&name=Bob");
                 Assert.DoesNotContain(DesktopApp.Scripts, l => l.Contains(key));
-                Close(survey);
-                Assert.Equal("{}", DesktopApp.Reply(key)["value"].ToString());
-                Assert.Equal(1, (int)Page.Value("getsurveyinfo", new { survey_id = id })["completes"]);
 
-                // Survey files of 9.4.0: closing logs admin.pl's survey log, here the page posted without an answer.
-                // Waiting for it also keeps the project's removal from racing the log call.
-                Assert.True(Programs.WaitFor(() => DesktopApp.Log.Contains("Survey closing - error API log entry: Time = ") && DesktopApp.Log.Contains("Respondent 2 did not answer city.")));
+                // Survey files of 9.4.0: closing logs admin.pl's survey log, here the page posted without an answer; the call
+                // to the local admin module needs no network. Waiting for it also keeps the project's removal from racing it.
+                var settings = DesktopApp.Context.Settings;
+                var network = settings.NetworkConnection;
+                settings.NetworkConnection = NetworkConnection.None;
+                try
+                {
+                    Close(survey);
+                    Assert.Equal("{}", DesktopApp.Reply(key)["value"].ToString());
+                    Assert.True(Programs.WaitFor(() => DesktopApp.Log.Contains("Survey closing - error API log entry: Time = ") && DesktopApp.Log.Contains("Respondent 2 did not answer city.")));
+                }
+                finally { settings.NetworkConnection = network; }
+                Assert.Equal(1, (int)Page.Value("getsurveyinfo", new { survey_id = id })["completes"]);
             }
         }
 

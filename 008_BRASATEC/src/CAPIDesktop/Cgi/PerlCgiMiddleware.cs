@@ -55,10 +55,11 @@ namespace CAPIDesktop.Cgi
         /// <returns></returns>
         public override async Task Invoke(IOwinContext context)
         {
-            // Respond with 404 if the requested file doesn't exist in the projects directory.
+            // Respond with 404 if the requested file doesn't exist in the projects directory, or
+            // lies outside it.
             string filePath = context.Request.Path.Value.TrimStart('/');
             var localFilePath = Path.Combine(_baseProjectFilesPath, filePath).Replace('\\', '/');
-            if (!File.Exists(localFilePath))
+            if (!Path.GetFullPath(localFilePath).StartsWith(Path.GetFullPath(_baseProjectFilesPath + "/"), StringComparison.OrdinalIgnoreCase) || !File.Exists(localFilePath))
             {
                 context.Response.StatusCode = 404;
                 return;

@@ -14,7 +14,10 @@ namespace CAPIDesktop.Extensions
         {
             try
             {
-                return searcher.Get().Cast<ManagementObject>().FirstOrDefault();
+                using (var records = searcher.Get())
+                {
+                    return records.Cast<ManagementObject>().FirstOrDefault();
+                }
             }
             catch (NotImplementedException)
             {

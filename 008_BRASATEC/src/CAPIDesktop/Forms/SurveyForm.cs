@@ -111,9 +111,9 @@ namespace CAPIDesktop.Forms
         private void InvokeResult(string callbackKey, bool isSuccess, object result)
         {
             var jsonSerializedPositionOrError = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-            // The JSON is passed inside a single-quoted string argument, so the page receives text
-            // that it has to parse itself.
-            var jsCallbackFunction = $"BrasatecGeolocation.CallbackFromCs('{callbackKey}', {(isSuccess ? "true" : "false")}, '{jsonSerializedPositionOrError}');";
+            // The JSON is passed inside a single-quoted string argument, its backslashes and quotes
+            // escaped, so the page receives text that it has to parse itself.
+            var jsCallbackFunction = $"BrasatecGeolocation.CallbackFromCs('{callbackKey}', {(isSuccess ? "true" : "false")}, '{jsonSerializedPositionOrError.Replace("\\", "\\\\").Replace("'", "\\'")}');";
             // This runs on a pool thread, so the script call is marshalled onto the thread that
             // owns the browser control.
             webBrowser.Invoke(new MethodInvoker(() => { webBrowser.ExecuteScriptAsync(jsCallbackFunction); }));

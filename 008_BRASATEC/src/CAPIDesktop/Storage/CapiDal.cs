@@ -353,6 +353,8 @@ namespace CAPIDesktop.Storage {
 
         // The existence check must run before opening, since opening the path can create the file
         // and make it look existing.
+        // A connection left by an earlier call whose create or update failed is closed first.
+        connection?.Dispose();
         connection = SQLiteExtensions.OpenDatabase(dbPath, false);
 
         if (hasExistingDb) {

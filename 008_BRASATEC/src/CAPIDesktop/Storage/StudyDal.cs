@@ -161,11 +161,11 @@ namespace CAPIDesktop.Storage
                 using (var command = connection.CreateCommand())
                 {
                     // The highest table number in _map is taken as the count of _dataN tables. An
-                    // empty map gives DBNull, which Convert.ToInt32 turns into 0.
+                    // empty map gives DBNull, which counts as 0.
                     command.CommandText = $"SELECT MAX(`table`) FROM `{study.StudyName}_map`;";
 
                     var result = await command.ExecuteScalarTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
-                    return Convert.ToInt32(result);
+                    return result is DBNull ? 0 : Convert.ToInt32(result);
                 }
             }
         }
@@ -523,9 +523,9 @@ namespace CAPIDesktop.Storage
         {
             var sb = new StringBuilder();
             sb.AppendLine("{");
-            // The username and hash are written unescaped into a Perl-hash literal. Base64
-            // contains no quote characters, so only the username can break the syntax.
-            sb.AppendLine("  \"" + username + "\" =>");
+            // The username and hash are written into a Perl-hash literal. Base64 contains no quote
+            // characters, so only the username has its backslashes, quotes, $ and @ escaped.
+            sb.AppendLine("  \"" + username.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("@", "\\@") + "\" =>");
             sb.AppendLine("  {");
             sb.AppendLine("    \"Salt\" => \"" + salt + "\",");
             sb.AppendLine("    \"Password\" => \"" + hashedPassword + "\",");

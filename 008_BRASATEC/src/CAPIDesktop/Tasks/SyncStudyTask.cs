@@ -762,7 +762,7 @@ namespace CAPIDesktop.Tasks
             if (deleteBefore > 0)
             {  
                 var halfRoundTrip = (afterTime - beforeTime) / 2;
-                var serverDiff = afterTime - syncResponse.ServerTimestamp + halfRoundTrip;
+                var serverDiff = afterTime - syncResponse.ServerTimestamp - halfRoundTrip;
                 deleteBefore += serverDiff;
                 var respondentsToDeleteBefore = await _studyDal.GetRespondentsToDeleteBefore(study, deleteBefore).ConfigureAwait(false);
 

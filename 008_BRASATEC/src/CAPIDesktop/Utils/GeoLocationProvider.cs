@@ -16,9 +16,6 @@ namespace CAPIDesktop.Utils
                 // The timeout, status and position handlers may fire on different threads; the
                 // lock lets only the first one complete the task.
                 object watcherLock = new object();
-                // Permission prompts are suppressed; a disabled service is reported through
-                // StatusChanged instead.
-                watcher.Start(suppressPermissionPrompt: true);
                 var taskSource = new TaskCompletionSource<GeoCoordinate>();
                 // The timeout starts when the source is created, so it covers the whole wait, not
                 // each event.
@@ -67,6 +64,11 @@ namespace CAPIDesktop.Utils
                         }
                     }
                 };
+
+                // Started once the handlers are attached, so events raised at once are not missed.
+                // Permission prompts are suppressed; a disabled service is reported through
+                // StatusChanged instead.
+                watcher.Start(suppressPermissionPrompt: true);
 
                 // Awaiting inside the using blocks keeps the watcher and timer alive until the
                 // task finishes.

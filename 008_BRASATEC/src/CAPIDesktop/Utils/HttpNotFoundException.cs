@@ -18,12 +18,11 @@ namespace CAPIDesktop.Utils
             this.Url = url;
         }
 
-        /// <summary>
-        /// The inner exception is not passed to the base class, so it is not kept.
-        /// </summary>
         public HttpNotFoundException(string url, Exception inner) 
-            : this(url)
-        { }
+            : base(null, inner)
+        {
+            this.Url = url;
+        }
         
         protected HttpNotFoundException(System.Runtime.Serialization.SerializationInfo info,
             System.Runtime.Serialization.StreamingContext context)

@@ -53,9 +53,9 @@ namespace CAPIDesktop.Utils
                             throw new RestHandlerException($"The device's admin module could not be reached with response: ({(int)response.StatusCode}) {response.ReasonPhrase}", url, postBody.Join());
                         }
 
-                        // A response with no Content-Type header makes ContentType null here, and
-                        // that error is not turned into a RestHandlerException.
-                        var responseMediaType = response.Content.Headers.ContentType.MediaType;
+                        // A response with no Content-Type header has no media type, which is an
+                        // unexpected content type.
+                        var responseMediaType = response.Content.Headers.ContentType?.MediaType;
                         if (responseMediaType != UtilConstants.JsonContentType && responseMediaType != UtilConstants.JsonContentTypeUtf8)
                         {
                             throw new RestHandlerException($"The device's admin module returned an unexpected content type {responseMediaType}.");
@@ -151,7 +151,7 @@ namespace CAPIDesktop.Utils
                             throw new RestHandlerException($"The connection to {uri.Scheme}://{uri.Host} returned ({(int)response.StatusCode}) {response.ReasonPhrase}", url, requestBody.ToString());
                         }
 
-                        var responseMediaType = response.Content.Headers.ContentType.MediaType;
+                        var responseMediaType = response.Content.Headers.ContentType?.MediaType;
                         if (responseMediaType != UtilConstants.JsonContentType && responseMediaType != UtilConstants.JsonContentTypeUtf8)
                         {
                             throw new RestHandlerException($"The connection returned an unexpected content type {responseMediaType}.");
@@ -229,10 +229,9 @@ namespace CAPIDesktop.Utils
             // Created outside the using so it can outlive this method inside the returned
             // NetworkStream.
             HttpClient httpClient = null;
-            // success means "dispose the client here". It stays false only on the path that hands
-            // the client to NetworkStream. An exception not caught below, such as the
-            // RestHandlerException from CheckConnection or from the progress handler, also leaves
-            // it false.
+            HttpResponseMessage response = null;
+            // success means "dispose the client and the response here". It stays false only on the
+            // path that hands them to NetworkStream.
             var success = false;
             try
             {
@@ -240,10 +239,7 @@ namespace CAPIDesktop.Utils
                 // The client timeout is an hour to allow for long bodies; the token below limits
                 // only the wait for headers to the normal sync timeout.
                 httpClient = CreateClient(UtilConstants.WebDownloadTimeout);
-                // This source is never disposed.
-                var tokenSource = new CancellationTokenSource(_webRequestTimeout);
-
-                HttpResponseMessage response;
+                using (var tokenSource = new CancellationTokenSource(_webRequestTimeout))
                 using (var requestMessage = new HttpRequestMessage(HttpMethod.Post, uri))
                 {
                     requestMessage.Content = new ObjectContent<TRequest>(requestBody, new JsonMediaTypeFormatter());
@@ -272,7 +268,7 @@ namespace CAPIDesktop.Utils
                     throw new RestHandlerException($"The connection to {uri.Scheme}://{uri.Host} returned ({(int)response.StatusCode}) {response.ReasonPhrase}", url, requestBody.ToString());
                 }
 
-                var responseMediaType = response.Content.Headers.ContentType.MediaType;
+                var responseMediaType = response.Content.Headers.ContentType?.MediaType;
                 // A JSON body on a download call always means the server sent an error instead of
                 // the file.
                 if (responseMediaType == UtilConstants.JsonContentType || responseMediaType == UtilConstants.JsonContentTypeUtf8)
@@ -312,10 +308,16 @@ namespace CAPIDesktop.Utils
                 success = true;
                 throw new RestHandlerException("Connection timed out while communicating with the server.");
             }
+            catch
+            {
+                success = true;
+                throw;
+            }
             finally
             {
                 if (success)
                 {
+                    response?.Dispose();
                     httpClient?.Dispose();
                 }
             }
@@ -348,14 +350,12 @@ namespace CAPIDesktop.Utils
                 Proxy = WebRequest.DefaultWebProxy
             });
 
-            // Checks connectivity on every progress event while the body is received; throwing
-            // here aborts the transfer.
+            // Checks connectivity on every progress event while the body is received, as
+            // CheckConnection does for the request's URL (the sender); throwing here aborts the
+            // transfer.
             clientHandler.HttpReceiveProgress += (sender, args) =>
             {
-                if (_context.CanConnectToNetwork() != true)
-                {
-                    throw new RestHandlerException("Connectivity to the internet has been lost while communicating with the server.");
-                }
+                CheckConnection(((HttpRequestMessage)sender).RequestUri.ToString());
             };
 
             return clientHandler;
@@ -370,7 +370,7 @@ namespace CAPIDesktop.Utils
             };
 
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(
-                $"CAPI/{_context.AppVersion} (Windows NT {Environment.OSVersion.Version.Major}.{Environment.OSVersion.Version.Minor}{(Environment.Is64BitOperatingSystem ? "; WOW64" : "")})");
+                $"CAPI/{_context.AppVersion} (Windows NT {Environment.OSVersion.Version.Major}.{Environment.OSVersion.Version.Minor}{(Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "; WOW64" : "")})");
             return httpClient;
         }
     }

@@ -48,8 +48,9 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Cgi
             var filePath = context.Request.Path.Value.TrimStart('/');
             var localFilePath = Path.Combine(_baseProjectFilesPath, filePath).Replace('\\', '/');
 
-            // Only existing files are run. Anything else gets a 404 before Perl starts.
-            if (!File.Exists(localFilePath))
+            // Only existing files inside the projects directory are run. Anything else gets a 404
+            // before Perl starts.
+            if (!Path.GetFullPath(localFilePath).StartsWith(Path.GetFullPath(_baseProjectFilesPath + "/"), StringComparison.OrdinalIgnoreCase) || !File.Exists(localFilePath))
             {
                 context.Response.StatusCode = (int) System.Net.HttpStatusCode.NotFound;
                 return;

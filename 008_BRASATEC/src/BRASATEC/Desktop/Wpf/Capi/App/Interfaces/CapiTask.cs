@@ -41,9 +41,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Interfaces
                 {
                     var ps = new Uri(ex.Url);
                     // The project name is taken as the first host label, e.g. "alpha.example.com"
-                    // gives "alpha". A host with no dot makes IndexOf return -1 and Substring
-                    // throw, and that throw escapes this handler.
-                    var projectName = ps.Host.Substring(0, ps.Host.IndexOf('.'));
+                    // gives "alpha", and a host with no dot gives itself.
+                    var projectName = ps.Host.Split('.')[0];
                     error = "The project <span class=\"sans_bold\">" + projectName + "</span> cannot be found on the server. If this project is no longer needed, you may want to remove it from your device.";
                 }
                 CapiTrace.WriteError(ex, error);

@@ -519,7 +519,8 @@ internal class CapiDal : ICapiDal, IDisposable
             var dbExists = dbFile.Exists && dbFile.Length > 0;
 
             // The connection is opened before the create or upgrade step because both run their
-            // commands through it.
+            // commands through it. One left by an earlier failed attempt is closed first.
+            _connection?.Dispose();
             _connection = _dbPath.OpenDatabase();
 
             if (dbExists)

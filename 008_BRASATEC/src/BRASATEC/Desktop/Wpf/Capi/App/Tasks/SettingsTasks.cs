@@ -95,11 +95,11 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
 
         public void HasNetwork(string callbackKey)
         {
-            // With no internet, an error is sent and then an empty value is sent under the same
-            // key, so the caller receives both.
+            // With no internet, an error is sent; otherwise an empty value.
             if (!InternetServices.IsInternetAvailable)
                 _capiBridge.SendError(callbackKey, "Cannot reach the hosting servers. Please connect to the internet and try again.");
-            _capiBridge.SendValue(callbackKey, new { });
+            else
+                _capiBridge.SendValue(callbackKey, new { });
         }
 
         public async Task SendLogs(string callbackKey, SendLogsArgs sendLogsArgs)
@@ -170,7 +170,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
             string manufacturer = "";
 
             using (var searcher = new ManagementObjectSearcher("SELECT Model, Manufacturer FROM Win32_ComputerSystem"))
-            using (var result = searcher.Get().Cast<ManagementObject>().FirstOrDefault())
+            using (var records = searcher.Get())
+            using (var result = records.Cast<ManagementObject>().FirstOrDefault())
             {
                 if (result != null)
                 {
@@ -238,6 +239,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
             var startInfo = new ProcessStartInfo(Path.Combine(_context.PathsProvider.PerlDirectory, "bin", "perl.exe"), "-v")
             {
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
@@ -245,9 +247,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
             try
             {
                 proc = Process.Start(startInfo);
-                // Only stdout is redirected, so the stderr read on the fallback path is not set up
-                // for reading and will throw into the catch below. Waiting for exit before reading
-                // stdout can stall if Perl writes more than the pipe buffer holds.
+                // Waiting for exit before reading stdout can stall if Perl writes more than the
+                // pipe buffer holds.
                 proc.WaitForExit();
                 result = proc.StandardOutput.ReadToEnd();
                 if (string.IsNullOrEmpty(result))

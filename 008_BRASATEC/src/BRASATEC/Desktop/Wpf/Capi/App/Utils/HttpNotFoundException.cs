@@ -19,8 +19,9 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
         }
 
         public HttpNotFoundException(string url, Exception inner)
-            : this(url)
+            : base(null, inner)
         {
+            Url = url;
         }
 
         protected HttpNotFoundException(

@@ -36,14 +36,16 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
             {
                 bool PingLoadBalancer()
                 {
-                    var pingSender = new Ping();
-                    var reply = pingSender.Send("1.loadbalancerproduction.northwindsurveylabs.example");
-                    if (reply.Status != NetworkInformation.IPStatus.Success)
+                    using (var pingSender = new Ping())
                     {
-                        return false;
-                    }
+                        var reply = pingSender.Send("1.loadbalancerproduction.northwindsurveylabs.example");
+                        if (reply.Status != NetworkInformation.IPStatus.Success)
+                        {
+                            return false;
+                        }
 
-                    return true;
+                        return true;
+                    }
                 }
 
                 int GetInternetCheckTimeout()
@@ -83,9 +85,9 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
             get
             {
                 var flags = default(InternetConnectionState_e);
-                // True when WinINet reports a connection or sets the OFFLINE flag. Only otherwise
+                // True when WinINet reports a connection without the OFFLINE flag. Only otherwise
                 // does the slower full check run.
-                return InternetGetConnectedState(ref flags, 0) || flags.HasFlag(InternetConnectionState_e.INTERNET_CONNECTION_OFFLINE) || IsInternetAvailable;
+                return InternetGetConnectedState(ref flags, 0) && !flags.HasFlag(InternetConnectionState_e.INTERNET_CONNECTION_OFFLINE) || IsInternetAvailable;
             }
         }
 

@@ -50,7 +50,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                         throw new RestHandlerException($"The device's admin module could not be reached with response: ({(int)response.StatusCode}) {response.ReasonPhrase}", url, postBody.Join());
                     }
 
-                    var contentType = response.Content.Headers.ContentType.MediaType;
+                    var contentType = response.Content.Headers.ContentType?.MediaType;
                     if (contentType != "application/json" && contentType != "application/json; charset=utf-8") {
                         throw new RestHandlerException("The device's admin module returned an unexpected content type " + contentType + ".");
                     }
@@ -129,7 +129,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                             throw new RestHandlerException($"The connection to {requestUri.Scheme}://{requestUri.Host} returned ({(int)response.StatusCode}) {response.ReasonPhrase}", url, requestBody.ToString());
                         }
                         
-                        var contentType = response.Content.Headers.ContentType.MediaType;
+                        var contentType = response.Content.Headers.ContentType?.MediaType;
                         if (contentType != "application/json" && contentType != "application/json; charset=utf-8") {
                             throw new RestHandlerException("The connection returned an unexpected content type " + contentType + ".");
                         }
@@ -239,7 +239,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                         throw new RestHandlerException($"The connection to {requestUri.Scheme}://{requestUri.Host} returned ({(int)response.StatusCode}) {response.ReasonPhrase}", url, requestBody.ToString());
                     }
                     
-                    var contentType = response.Content.Headers.ContentType.MediaType;
+                    var contentType = response.Content.Headers.ContentType?.MediaType;
                     // On this endpoint JSON always means an error reply. Only
                     // application/octet-stream is a successful download.
                     if (contentType == "application/json" || contentType == "application/json; charset=utf-8")
@@ -272,6 +272,10 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                 httpClient?.Dispose();
                 throw new RestHandlerException("Connection timed out while communicating with the server.");
             }
+            catch {
+                httpClient?.Dispose();
+                throw;
+            }
         }
 
         private void CheckConnection(string url)
@@ -292,10 +296,11 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                 Proxy = WebRequest.DefaultWebProxy
             });
 #pragma warning disable CS0618 // Type or member is obsolete
-            // Fires as body data arrives. It runs the WinINet check, falling back to the full
-            // check, on every event, and throws when neither finds a connection.
+            // Fires as body data arrives. Except for localhost requests (the sender), as in
+            // CheckConnection, it runs the WinINet check, falling back to the full check, on every
+            // event, and throws when neither finds a connection.
             handler.HttpReceiveProgress += (sender, args) => {
-                if (!InternetServices.SimpleInternetCheckWithFallback) {
+                if (!((HttpRequestMessage)sender).RequestUri.ToString().Contains("localhost") && !InternetServices.SimpleInternetCheckWithFallback) {
                     throw new RestHandlerException("Connectivity to the internet has been lost while communicating with the server.");
                 }
             };
@@ -313,7 +318,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
 			//   In addition, the user agent provides the appropriate OS info - for debugging and compat analysis of log files.
 			//   Example user-agent for this product & version: CAPI/1.4.8 (Windows NT 6.3; WOW64)
 
-            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd($"CAPI/{_context.AppVersion} (Windows NT {Environment.OSVersion.Version.Major}.{Environment.OSVersion.Version.Minor}{(Environment.Is64BitOperatingSystem ? "; WOW64" : "")})");
+            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd($"CAPI/{_context.AppVersion} (Windows NT {Environment.OSVersion.Version.Major}.{Environment.OSVersion.Version.Minor}{(Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "; WOW64" : "")})");
             return httpClient;
         }
     }
