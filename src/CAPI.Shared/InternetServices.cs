@@ -14,7 +14,7 @@ namespace CAPI.Shared {
 			get {
 				// Start with no bits set; the call fills in the flags describing the current
 				// connection.
-				InternetConnectionState_e flags = (InternetConnectionState_e)0;
+				InternetConnectionState_e flags = 0;
 
 				// A true result alone is not enough: the flags can still mark the system as
 				// working offline, so both checks must pass. The reserved argument must stay zero.
