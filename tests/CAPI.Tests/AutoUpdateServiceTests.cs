@@ -73,7 +73,7 @@ namespace CAPI.Tests
         private ServiceRun Start(string version, string checksum)
         {
             WriteFeed(version, checksum);
-            return new ServiceRun("001_CAPIAutoUpdates", "Capi.Windows.AutoUpdates.exe", new Dictionary<string, string>
+            return new ServiceRun("src/CAPI.AutoUpdates", "Capi.Windows.AutoUpdates.exe", new Dictionary<string, string>
             {
                 ["UpdateCheckUrl"] = _url + "feed.json",
                 ["UpdateInterval"] = "00:00:01"

@@ -14,7 +14,7 @@ namespace CAPI.Tests
 
             Assert.Contains("The service exe is missing!", Programs.RunMono(manager, "--install", folder));
 
-            File.Copy(Path.Combine(Programs.Output("001_CAPIAutoUpdates"), "Capi.Windows.AutoUpdates.exe"),
+            File.Copy(Path.Combine(Programs.Output("src/CAPI.AutoUpdates"), "Capi.Windows.AutoUpdates.exe"),
                 Path.Combine(folder, "Capi.Windows.AutoUpdates.exe"));
             Assert.Contains("Invalid argument, use --install or --uninstall", Programs.RunMono(manager, "--start", folder));
         }
