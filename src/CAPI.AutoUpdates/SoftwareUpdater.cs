@@ -49,7 +49,7 @@ namespace CAPI.AutoUpdates
 
             _currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
-            _schemaUrl = ConfigurationManager.AppSettings["UpdateCheckUrl"];
+            _schemaUrl = ConfigurationManager.AppSettings[Constants.AppSettingsUrlKey];
 
             if (string.IsNullOrEmpty(_schemaUrl))
             {
@@ -57,7 +57,7 @@ namespace CAPI.AutoUpdates
                 throw new ConfigurationErrorsException("No schema URL was found in the config file.");
             }
 
-            var intervalString = ConfigurationManager.AppSettings["UpdateInterval"];
+            var intervalString = ConfigurationManager.AppSettings[Constants.AppSettingsIntervalKey];
 
             if (!string.IsNullOrEmpty(intervalString))
             {
@@ -312,7 +312,7 @@ namespace CAPI.AutoUpdates
         {
             // Read sharing is needed because the install step already holds its own read-only
             // handle on this file while it calls here.
-            using (var fileStream = System.IO.File.Open(_tempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var fileStream = File.Open(_tempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 using (var sha256 = SHA256.Create())
                 {
@@ -345,15 +345,13 @@ namespace CAPI.AutoUpdates
         {
             // Uses the system proxy with the service account's credentials, which under
             // LocalSystem are the machine's.
-            var client = new HttpClient(new HttpClientHandler
+            return new HttpClient(new HttpClientHandler
             {
                 Proxy = WebRequest.GetSystemWebProxy(),
                 UseDefaultCredentials = true,
                 AllowAutoRedirect = true
             })
             { Timeout = Constants.WebClientTimeout };
-
-            return client;
         }
 
         #region Component Designer generated code
