@@ -9,7 +9,7 @@ namespace CAPI.Tests
         [Fact]
         public void ServiceManagerReportsMissingExeThenUsage()
         {
-            var manager = Path.Combine(Programs.Output("002_CAPIServiceManager"), "CAPI.ServiceManager.exe");
+            var manager = Path.Combine(Programs.Output("src/CAPI.ServiceManager"), "CAPI.ServiceManager.exe");
             var folder = Programs.NewFolder();
 
             Assert.Contains("The service exe is missing!", Programs.RunMono(manager, "--install", folder));
