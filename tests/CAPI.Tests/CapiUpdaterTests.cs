@@ -59,7 +59,7 @@ namespace CAPI.Tests
             }
         }
 
-        private ServiceRun Start() => new ServiceRun("004_BRASATECDesktopServicesCapiUpdat", "CapiUpdater.exe", new Dictionary<string, string>
+        private ServiceRun Start() => new ServiceRun("src/BRASATEC.Desktop.Services.CapiUpdater", "CapiUpdater.exe", new Dictionary<string, string>
         {
             ["VersionCheckerBaseUrl"] = _url,
             ["HealthCheckUrl"] = _url + "health",

@@ -24,7 +24,7 @@ namespace CAPI.Tests
         {
             var folder = Programs.NewFolder();
             var installer = Path.Combine(folder, "CapiUpdater.Installer.exe");
-            File.Copy(Path.Combine(Programs.Output("005_BRASATECDesktopServicesCapiUpdat"), "CapiUpdater.Installer.exe"), installer);
+            File.Copy(Path.Combine(Programs.Output("src/BRASATEC.Desktop.Services.CapiUpdater.Installer"), "CapiUpdater.Installer.exe"), installer);
             var events = Path.Combine(folder, "events");
             var env = new Dictionary<string, string> { ["MONO_EVENTLOG_TYPE"] = "local:" + events };
 
