@@ -39,15 +39,15 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 			ExitCode = 0;
 
 			_currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
-			_versionCheckerUrl = ConfigurationManager.AppSettings["VersionCheckerBaseUrl"];
+			_versionCheckerUrl = ConfigurationManager.AppSettings[Constants.AppSettingsVersionCheckerBaseUrlKey];
 			if (string.IsNullOrEmpty(_versionCheckerUrl))
 			{
 				// A missing version checker url is 100% a configuration error.
-				throw new ConfigurationErrorsException($"No version checker URL was found in the config file.");
+				throw new ConfigurationErrorsException("No version checker URL was found in the config file.");
 			}
 
 			// Configured update interval is optional.
-			var intervalString = ConfigurationManager.AppSettings["UpdateInterval"];
+			var intervalString = ConfigurationManager.AppSettings[Constants.AppSettingsIntervalKey];
 			if (!string.IsNullOrEmpty(intervalString))
 			{
 				if (!TimeSpan.TryParse(intervalString, out _updateInterval) || _updateInterval.TotalMilliseconds > int.MaxValue)
@@ -139,12 +139,10 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 							var tempFilePath = Path.Combine(GetDownloadTempFolder(), installerFileName);
 							logBuilder.AppendLine($"Downloading update installer to: {tempFilePath}.");
 
-							var client = new HttpClient
+							using (var client = new HttpClient
 							{
 								Timeout = Constants.WebClientTimeout
-							};
-
-							using (client)
+							})
 							using (var downloadResponse = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
 							{
 								downloadResponse.EnsureSuccessStatusCode();
@@ -211,11 +209,10 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 		{
 			try
 			{
-				var client = new HttpClient
+				using (var client = new HttpClient
 				{
 					Timeout = TimeSpan.FromSeconds(3)
-				};
-				using (client)
+				})
 				{
 					var response = await client.GetAsync(ConfigurationManager.AppSettings["HealthCheckUrl"] ?? "https://version.updates.example/health");
 					if (response.IsSuccessStatusCode)

@@ -16,7 +16,7 @@ namespace BRASATEC.Desktop.Services.CapiUpdater
 
 			var serviceInstaller = new ServiceInstaller
 			{
-				ServiceName = "OfflineSurveysAutoUpdate",
+				ServiceName = Constants.WindowsServiceName,
 				DisplayName = "Offline Surveys Updater",
 				Description = "Ensures that Fabrikam Offline Surveys stays up to date.",
 				StartType = ServiceStartMode.Automatic
