@@ -1,4 +1,4 @@
-// Stand-in for the version checker server that CapiUpdater (004) asks for the latest version and its installer.
+// Stand-in for the version checker server that CapiUpdater asks for the latest version and its installer.
 using System;
 using System.Collections.Generic;
 using System.IO;
