@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CAPI.Tests
 {
-    /// <summary>The feed based update service (001) under mono-service, against a feed served here.</summary>
+    /// <summary>The feed based update service under mono-service, against a feed served here.</summary>
     public class AutoUpdateServiceTests : IDisposable
     {
         private const string Installer = "Setup-2.0.0-1.exe"; // a build number after a dash is not a version part

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CAPI.Tests
 {
-    /// <summary>The version checker based update service (004) under mono-service, against the stand-in server.</summary>
+    /// <summary>The version checker based update service (CapiUpdater) under mono-service, against the stand-in server.</summary>
     public class CapiUpdaterTests : IDisposable
     {
         private readonly string _root = Programs.NewFolder();

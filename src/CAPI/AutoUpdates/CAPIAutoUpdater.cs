@@ -70,7 +70,7 @@ namespace CAPI.AutoUpdates
 
             if (string.IsNullOrEmpty(schemaUrl))
             {
-                throw new ConfigurationErrorsException($"No schema URL was found in the config file.");
+                throw new ConfigurationErrorsException("No schema URL was found in the config file.");
             }
 
             string configInterval = ConfigurationManager.AppSettings[Constants.AppSettingsIntervalKey];
@@ -226,11 +226,11 @@ namespace CAPI.AutoUpdates
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry($"Failed to update:{Environment.NewLine}{ex.ToString()}", EventLogEntryType.Error);
+                EventLog.WriteEntry($"Failed to update:{Environment.NewLine}{ex}", EventLogEntryType.Error);
             }
             finally
             {
-                EventLog.WriteEntry($"Ending update check.", EventLogEntryType.Information);
+                EventLog.WriteEntry("Ending update check.", EventLogEntryType.Information);
             }
         }
 
@@ -267,15 +267,11 @@ namespace CAPI.AutoUpdates
             using (var httpClient = CreateClient())
             {
                 // A GUID is appended to the end of the URL to avoid receiving a cached version of the update schema from the server.
-                var getTask = httpClient.GetAsync($"{schemaUrl}?q={Guid.NewGuid():n}");
-                getTask.GetAwaiter().GetResult();
-                var response = getTask.Result;
+                var response = httpClient.GetAsync($"{schemaUrl}?q={Guid.NewGuid():n}").GetAwaiter().GetResult();
 
                 response.EnsureSuccessStatusCode();
 
-                var readTask = response.Content.ReadAsAsync<IEnumerable<UpdateSchema>>();
-                readTask.GetAwaiter().GetResult();
-                IEnumerable<UpdateSchema> schemas = readTask.Result;
+                IEnumerable<UpdateSchema> schemas = response.Content.ReadAsAsync<IEnumerable<UpdateSchema>>().GetAwaiter().GetResult();
                 UpdateSchema schema = schemas.SingleOrDefault(s => s.JsonVersion == Constants.SchemaVersion);
 
                 if (schema == null)
@@ -301,17 +297,14 @@ namespace CAPI.AutoUpdates
 
             using (var httpClient = CreateClient())
             {
-                var getUpdateTask = httpClient.GetAsync(url);
-                getUpdateTask.GetAwaiter().GetResult();
-                var response = getUpdateTask.Result;
+                var response = httpClient.GetAsync(url).GetAwaiter().GetResult();
 
                 response.EnsureSuccessStatusCode();
 
                 // Copy the update file from server URL and save to the temp directory
                 using (var fileStream = new FileStream(filePath, FileMode.Create))
                 {
-                    var copyTask = response.Content.CopyToAsync(fileStream);
-                    copyTask.GetAwaiter().GetResult();
+                    response.Content.CopyToAsync(fileStream).GetAwaiter().GetResult();
                     tempFilePath = filePath;
                 }
             }
