@@ -38,10 +38,10 @@ namespace CAPI.Tests
         [Fact]
         public void PageCallsEveryBridgeActionAndDefinesWhatTheHostCalls()
         {
-            var output = Programs.Output("008_BRASATEC/src/CAPIDesktop");
+            var output = Programs.Output("src/CAPIDesktop");
             Assert.True(File.Exists(Path.Combine(output, "www", "font-awesome-4.4.0", "fonts", "FontAwesome-webfont.ttf")));
             var page = File.ReadAllText(Path.Combine(output, "www", "index.html"));
-            var bridge = File.ReadAllText(Path.Combine(Programs.Root, "008_BRASATEC/src/CAPIDesktop/Cordova/CapiBridge.cs"));
+            var bridge = File.ReadAllText(Path.Combine(Programs.Root, "src/CAPIDesktop/Cordova/CapiBridge.cs"));
             var actions = Regex.Matches(bridge, @"case ""(\w+)"":").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             Assert.Equal(16, actions.Count);
             Assert.All(actions, action => Assert.Contains($"external.Execute(\"{action}\"", page));
