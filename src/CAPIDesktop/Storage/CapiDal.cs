@@ -54,8 +54,8 @@ namespace CAPIDesktop.Storage {
         command.CommandText = "SELECT `id`, `project_link`, `project_name`, `study_server_path`, `study_name`, `last_sync`, `should_apply_changes`, `admin_username`, `admin_password`, `perl_files_version` FROM `studies`;";
         using (var reader = await command.ExecuteReaderTrueAsync().ConfigureAwait(false)) {
           while (await reader.ReadTrueAsync().ConfigureAwait(false)) {
-            var p = await LoadStudy(reader, context).ConfigureAwait(false);
-            results.Add(p);
+            var study = await LoadStudy(reader, context).ConfigureAwait(false);
+            results.Add(study);
           }
         }
       }
@@ -72,8 +72,8 @@ namespace CAPIDesktop.Storage {
 
         using (var reader = await command.ExecuteReaderTrueAsync().ConfigureAwait(false)) {
           while (await reader.ReadTrueAsync().ConfigureAwait(false)) {
-            var p = await LoadStudy(reader, context).ConfigureAwait(false);
-            results.Add(p);
+            var study = await LoadStudy(reader, context).ConfigureAwait(false);
+            results.Add(study);
           }
         }
       }
@@ -371,10 +371,10 @@ namespace CAPIDesktop.Storage {
 
     private async Task CreateDatabase() {
       // schema_versions is created first because the other tables record their versions in it.
-      await dalMigrator.CreateAsync("schema_versions").ConfigureAwait(false);
-      await dalMigrator.CreateAsync("studies").ConfigureAwait(false);
-      await dalMigrator.CreateAsync("projects").ConfigureAwait(false);
-      await dalMigrator.CreateAsync("settings").ConfigureAwait(false);
+      await dalMigrator.CreateAsync(Names.SchemaVersionsName).ConfigureAwait(false);
+      await dalMigrator.CreateAsync(Names.StudiesName).ConfigureAwait(false);
+      await dalMigrator.CreateAsync(Names.ProjectsName).ConfigureAwait(false);
+      await dalMigrator.CreateAsync(Names.SettingsName).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -394,13 +394,13 @@ namespace CAPIDesktop.Storage {
             var tableName = reader.GetString(0);
 
             switch (tableName) {
-              case "studies":
+              case Names.StudiesName:
                 studiesVersion = reader.GetInt32(1);
                 break;
-              case "projects":
+              case Names.ProjectsName:
                 projectsVersion = reader.GetInt32(1);
                 break;
-              case "settings":
+              case Names.SettingsName:
                 settingsVersion = reader.GetInt32(1);
                 break;
               default:
@@ -422,9 +422,9 @@ namespace CAPIDesktop.Storage {
         throw new InvalidOperationException("'settings' schema version not stored in database!");
       }
 
-      await dalMigrator.UpdateAsync("studies", studiesVersion).ConfigureAwait(false);
-      await dalMigrator.UpdateAsync("projects", projectsVersion).ConfigureAwait(false);
-      await dalMigrator.UpdateAsync("settings", settingsVersion).ConfigureAwait(false);
+      await dalMigrator.UpdateAsync(Names.StudiesName, studiesVersion).ConfigureAwait(false);
+      await dalMigrator.UpdateAsync(Names.ProjectsName, projectsVersion).ConfigureAwait(false);
+      await dalMigrator.UpdateAsync(Names.SettingsName, settingsVersion).ConfigureAwait(false);
     }
   }
 }

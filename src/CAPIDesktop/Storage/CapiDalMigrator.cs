@@ -42,8 +42,8 @@ namespace CAPIDesktop.Storage
                 // create methods insert their version rows into it.
                 var info = new TableMigrationInfo
                 {
-                    TableName = "schema_versions",
-                    LatestVersion = 1,
+                    TableName = Names.SchemaVersionsName,
+                    LatestVersion = Names.SchemaVersionsLatestVersion,
                     CreateAction = CreateSchemaVersions,
                 };
                 
@@ -54,8 +54,8 @@ namespace CAPIDesktop.Storage
             {
                 var info = new TableMigrationInfo
                 {
-                    TableName = "studies",
-                    LatestVersion = 4,
+                    TableName = Names.StudiesName,
+                    LatestVersion = Names.StudiesLatestVersion,
                     CreateAction = CreateStudies,
                 };
                 
@@ -73,8 +73,8 @@ namespace CAPIDesktop.Storage
             {
                 var info = new TableMigrationInfo
                 {
-                    TableName = "projects", 
-                    LatestVersion = 2,
+                    TableName = Names.ProjectsName, 
+                    LatestVersion = Names.ProjectsLatestVersion,
                     CreateAction = CreateProjects,
                 };
                 
@@ -89,8 +89,8 @@ namespace CAPIDesktop.Storage
             {
                 var info = new TableMigrationInfo
                 {
-                    TableName = "settings",
-                    LatestVersion = 2,
+                    TableName = Names.SettingsName,
+                    LatestVersion = Names.SettingsLatestVersion,
                     CreateAction = CreateSettings,
                 };
                 
@@ -231,10 +231,10 @@ namespace CAPIDesktop.Storage
                 command.CommandText =
                     $"INSERT INTO `schema_versions` (`table_name`, `schema_version`) VALUES (@table_name, @schema_version);";
 
-                command.Parameters.AddWithValue("@table_name", "studies");
+                command.Parameters.AddWithValue("@table_name", Names.StudiesName);
                 // If this value does not match LatestVersion, the next UpdateAsync call either
                 // rejects the table or re-runs migrations that have already been applied.
-                command.Parameters.AddWithValue("@schema_version", 4);
+                command.Parameters.AddWithValue("@schema_version", Names.StudiesLatestVersion);
 
                 await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
             }
@@ -261,8 +261,8 @@ namespace CAPIDesktop.Storage
                 command.CommandText =
                     $"INSERT INTO `schema_versions` (`table_name`, `schema_version`) VALUES (@table_name, @schema_version);";
 
-                command.Parameters.AddWithValue("@table_name", "projects");
-                command.Parameters.AddWithValue("@schema_version", 2);
+                command.Parameters.AddWithValue("@table_name", Names.ProjectsName);
+                command.Parameters.AddWithValue("@schema_version", Names.ProjectsLatestVersion);
 
                 await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
             }
@@ -290,8 +290,8 @@ namespace CAPIDesktop.Storage
                 command.CommandText =
                     $"INSERT INTO `schema_versions` (`table_name`, `schema_version`) VALUES (@table_name, @schema_version);";
 
-                command.Parameters.AddWithValue("@table_name", "settings");
-                command.Parameters.AddWithValue("@schema_version", 2);
+                command.Parameters.AddWithValue("@table_name", Names.SettingsName);
+                command.Parameters.AddWithValue("@schema_version", Names.SettingsLatestVersion);
 
                 await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
             }
@@ -378,7 +378,7 @@ namespace CAPIDesktop.Storage
                         $"UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     
                     command.Parameters.AddWithValue("@schema_version", 2);
-                    command.Parameters.AddWithValue("@table_name", "studies");
+                    command.Parameters.AddWithValue("@table_name", Names.StudiesName);
 
                     await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
                 }
@@ -406,7 +406,7 @@ namespace CAPIDesktop.Storage
                         $"UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     
                     command.Parameters.AddWithValue("@schema_version", 3);
-                    command.Parameters.AddWithValue("@table_name", "studies");
+                    command.Parameters.AddWithValue("@table_name", Names.StudiesName);
 
                     await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
                 }
@@ -509,7 +509,7 @@ namespace CAPIDesktop.Storage
                         $"UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     
                     command.Parameters.AddWithValue("@schema_version", 4);
-                    command.Parameters.AddWithValue("@table_name", "studies");
+                    command.Parameters.AddWithValue("@table_name", Names.StudiesName);
 
                     await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
                 }
@@ -575,7 +575,7 @@ namespace CAPIDesktop.Storage
                         $"UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     
                     command.Parameters.AddWithValue("@schema_version", 2);
-                    command.Parameters.AddWithValue("@table_name", "projects");
+                    command.Parameters.AddWithValue("@table_name", Names.ProjectsName);
 
                     await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
                 }
@@ -605,7 +605,7 @@ namespace CAPIDesktop.Storage
                         $"UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     
                     command.Parameters.AddWithValue("@schema_version", 2);
-                    command.Parameters.AddWithValue("@table_name", "settings");
+                    command.Parameters.AddWithValue("@table_name", Names.SettingsName);
 
                     await command.ExecuteNonQueryTrueAsync().ConfigureAwait(false);
                 }

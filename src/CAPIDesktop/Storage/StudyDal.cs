@@ -349,16 +349,15 @@ namespace CAPIDesktop.Storage
                     }
                 }
 
-                // The command names are swapped here and in the design_log block. The command on
-                // the main connection uses IN and the one on the backup connection uses NOT IN,
-                // which is the same split as the data tables.
-                using (var backupCommand = mainConnection.CreateCommand())
-                using (var mainCommand = backupConnection.CreateCommand())
+                // The command on the main connection uses IN and the one on the backup connection
+                // uses NOT IN, which is the same split as the data tables.
+                using (var mainCommand = mainConnection.CreateCommand())
+                using (var backupCommand = backupConnection.CreateCommand())
                 {
-                    backupCommand.CommandText = $"DELETE FROM `{study.StudyName}_clists` WHERE `sys_RespNum` IN ({respondentsString});";
-                    mainCommand.CommandText = $"DELETE FROM `{study.StudyName}_clists` WHERE `sys_RespNum` NOT IN ({respondentsString});";
-                    await backupCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
+                    mainCommand.CommandText = $"DELETE FROM `{study.StudyName}_clists` WHERE `sys_RespNum` IN ({respondentsString});";
+                    backupCommand.CommandText = $"DELETE FROM `{study.StudyName}_clists` WHERE `sys_RespNum` NOT IN ({respondentsString});";
                     await mainCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
+                    await backupCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
                 using (var mainCommand = mainConnection.CreateCommand())
@@ -370,13 +369,13 @@ namespace CAPIDesktop.Storage
                     await backupCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
-                using (var backupCommand = mainConnection.CreateCommand())
-                using (var mainCommand = backupConnection.CreateCommand())
+                using (var mainCommand = mainConnection.CreateCommand())
+                using (var backupCommand = backupConnection.CreateCommand())
                 {
-                    backupCommand.CommandText = $"DELETE FROM `{ study.StudyName }_design_log` WHERE `sys_RespNum` IN ({ respondentsString });";
-                    mainCommand.CommandText = $"DELETE FROM `{study.StudyName}_design_log` WHERE `sys_RespNum` NOT IN ({ respondentsString });";
-                    await backupCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
+                    mainCommand.CommandText = $"DELETE FROM `{ study.StudyName }_design_log` WHERE `sys_RespNum` IN ({ respondentsString });";
+                    backupCommand.CommandText = $"DELETE FROM `{study.StudyName}_design_log` WHERE `sys_RespNum` NOT IN ({ respondentsString });";
                     await mainCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
+                    await backupCommand.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
                 mainTransaction.Commit();
