@@ -53,7 +53,7 @@ namespace CAPIDesktop.Tasks
                 return;
             }
 
-            var url = urlValidator.CreateCleanUri(ProjectLink, out var validUrl);
+            urlValidator.CreateCleanUri(ProjectLink, out var validUrl);
             var capiUrl = context.GetCapiUrl(validUrl);
             // An empty password is stored and sent as null, so "" and a missing password are
             // treated the same.

@@ -289,7 +289,7 @@ namespace CAPIDesktop.Tasks
         private string ExecutePerlDashV()
         {
             string stdOut = null;
-            ProcessStartInfo perlProcess = new ProcessStartInfo(Path.Combine(context.PathsProvider.PerlDirectory, @"bin\perl.exe"), "-v")
+            ProcessStartInfo perlStartInfo = new ProcessStartInfo(Path.Combine(context.PathsProvider.PerlDirectory, @"bin\perl.exe"), "-v")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -300,7 +300,7 @@ namespace CAPIDesktop.Tasks
             Process process = null;
             try
             {
-                process = Process.Start(perlProcess);
+                process = Process.Start(perlStartInfo);
                 process.WaitForExit();
                 // Output is read only after the process exits, so this relies on perl -v output
                 // being small.

@@ -92,7 +92,7 @@ namespace CAPIDesktop.Tasks
             };
             var studyFilesResponse =
                 await _restHandler.PostApiCall<StudyListFilesApiRequest, StudyListFilesApiResponse>(capiUrl, serverFilesCheckApiRequest).ConfigureAwait(false);
-            _progressValue += 10;  // Up until now, the list files call is the only progress we've made, so let the client know. Then future updates are based on the percent complete for the steps we've done.
+            _progressValue += ListFilesProgress;  // Up until now, the list files call is the only progress we've made, so let the client know. Then future updates are based on the percent complete for the steps we've done.
             SetUpdatingProgress();
 
 
@@ -316,7 +316,7 @@ namespace CAPIDesktop.Tasks
             // Get list of local files
             var localFiles = Directory
                 .EnumerateFiles(study.LocalPath, "*", SearchOption.AllDirectories)
-                .Where(l => !l.EndsWith("_config.cgi") && !l.EndsWith(".sqlite") && !l.EndsWith("qst.cgi") && !l.EndsWith("error_log.cgi") && !l.EndsWith("_access.cgi"))
+                .Where(l => !l.EndsWith(UtilConstants.ConfigFileSuffix) && !l.EndsWith(UtilConstants.SQLiteFileSuffix) && !l.EndsWith(UtilConstants.QstFileSuffix) && !l.EndsWith(UtilConstants.ErrorLogfileSuffix) && !l.EndsWith(UtilConstants.AccessFileSuffix))
                 .ToList();
             if (localFiles.Count == 0)
             {
@@ -452,8 +452,8 @@ namespace CAPIDesktop.Tasks
                     }
 
                     zippedFileStream.Position = 0;
-                    var zippedBytes = sha256.ComputeHash(zippedFileStream);
-                    zippedInfo.ZippedChecksum = _textEncoder.Encode(zippedBytes);
+                    var zippedChecksumBytes = sha256.ComputeHash(zippedFileStream);
+                    zippedInfo.ZippedChecksum = _textEncoder.Encode(zippedChecksumBytes);
                 }
             }
 
@@ -772,8 +772,8 @@ namespace CAPIDesktop.Tasks
                 }
             }
 
-            var respondentsToDeleteDelete = await _studyDal.GetRespondentsToDelete(study, syncResponse.DeleteRespondents).ConfigureAwait(false);
-            foreach (var respondentNumber in respondentsToDeleteDelete)
+            var listedRespondentsToDelete = await _studyDal.GetRespondentsToDelete(study, syncResponse.DeleteRespondents).ConfigureAwait(false);
+            foreach (var respondentNumber in listedRespondentsToDelete)
             {
                 respondentsToDelete.Add(respondentNumber);
             }
