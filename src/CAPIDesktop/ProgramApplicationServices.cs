@@ -45,7 +45,7 @@ namespace CAPIDesktop
             // above only apply if set before this call.
             Cef.Initialize();
 
-            BoostrapDependencies();
+            BootstrapDependencies();
             var context = container.Resolve<IContext>();
             var capiDal = container.Resolve<ICapiDal>();
             var studyDal = container.Resolve<IStudyDal>();
@@ -80,7 +80,7 @@ namespace CAPIDesktop
             e.BringToForeground = true;
         }
 
-        private void BoostrapDependencies()
+        private void BootstrapDependencies()
         {
             var builder = new ContainerBuilder();
             builder.RegisterType<CapiDalMigrator>().As<IDalMigrator>();
@@ -126,15 +126,15 @@ namespace CAPIDesktop
         private void MigrateFiles(IContext context, ICapiDal capiDal, IStudyDal studyDal)
         {
             // A folder named "0.9.0" under the home directory marks data left by the old layout.
-            string oldversion = Path.Combine(context.PathsProvider.HomeDirectory, "0.9.0");
-            DirectoryInfo oldFolder = new DirectoryInfo(oldversion);
+            string oldHomeDirectory = Path.Combine(context.PathsProvider.HomeDirectory, "0.9.0");
+            DirectoryInfo oldFolder = new DirectoryInfo(oldHomeDirectory);
 
             if (oldFolder.Exists)
             {
                 // Move old files forward
-                FileIO.CopyDirectory(context.PathsProvider.GetDatabaseDirectory(oldversion),
+                FileIO.CopyDirectory(context.PathsProvider.GetDatabaseDirectory(oldHomeDirectory),
                     context.PathsProvider.DatabaseDirectory, overwrite: true);
-                FileIO.CopyDirectory(context.PathsProvider.GetFilesDirectory(oldversion),
+                FileIO.CopyDirectory(context.PathsProvider.GetFilesDirectory(oldHomeDirectory),
                     context.PathsProvider.FilesDirectory, overwrite: true);
 
                 // Migrate studies
@@ -162,7 +162,7 @@ namespace CAPIDesktop
                 }
                 // The old folder is zipped before being deleted, so its data stays recoverable
                 // under old_files.
-                ZipFile.CreateFromDirectory(oldversion, filename, CompressionLevel.Optimal, includeBaseDirectory: true);
+                ZipFile.CreateFromDirectory(oldHomeDirectory, filename, CompressionLevel.Optimal, includeBaseDirectory: true);
                 oldFolder.Delete(recursive: true);
             }
         }

@@ -106,7 +106,7 @@ namespace CAPIDesktop.Cgi
 
                 using (process)
                 {
-                    await ProcessOutput(awaitableStandardOutput, awaitableStandardError, context); ;
+                    await ProcessOutput(awaitableStandardOutput, awaitableStandardError, context);
                 }
             }
             catch (Exception ex)
@@ -162,7 +162,7 @@ namespace CAPIDesktop.Cgi
                 // The CONTENT_LENGTH and CONTENT_TYPE env vars are what allows the perl process to read the POST data on its
                 // standard input stream.
                 info.Environment["CONTENT_LENGTH"] = contentLengthHeader;
-                info.Environment["CONTENT_TYPE"] = "application/x-www-form-urlencoded";
+                info.Environment["CONTENT_TYPE"] = UtilConstants.FormUrlEncodedContentType;
 
                 var (process, awaitableStandardOutput, awaitableStandardError) = BootstrapProcess(info);
 
@@ -173,7 +173,7 @@ namespace CAPIDesktop.Cgi
                     await process.StandardInput.WriteAsync(postBody);
                     process.StandardInput.Close();
 
-                    await ProcessOutput(awaitableStandardOutput, awaitableStandardError, context); ;
+                    await ProcessOutput(awaitableStandardOutput, awaitableStandardError, context);
                 }
             }
             catch (Exception ex)
@@ -271,7 +271,7 @@ namespace CAPIDesktop.Cgi
         {
             var environment = new Dictionary<string, string>()
             {
-                { "GATEWAY_INTERFACE", $"CGI/1.1" },
+                { "GATEWAY_INTERFACE", "CGI/1.1" },
                 { "SERVER_NAME", $"CAPI-Windows-{_capiContext.AppVersion}" },
                 { "SERVER_SOFTWARE", $"CAPI-Windows-{_capiContext.AppVersion}" },
                 { "SERVER_PROTOCOL", "HTTP/1.1" },
@@ -286,7 +286,7 @@ namespace CAPIDesktop.Cgi
                 { "BRASATEC_NO_PATH_CHECK", "1" },
             };
 
-            var perlllib = Directory.GetParent(localFilePath).ToString().Replace("\\", "/");
+            var parentDirectory = Directory.GetParent(localFilePath).ToString().Replace("\\", "/");
 
             string projectRootDirectory, perlFile, libraryPath;
 
@@ -299,7 +299,7 @@ namespace CAPIDesktop.Cgi
                 libraryPath = EncodeForPerl(_libraryPath);
                 environment["BRASATEC_UTF16"] = "1";
 
-                perlllib = EncodeForPerl(perlllib);
+                parentDirectory = EncodeForPerl(parentDirectory);
             }
             else
             {
@@ -313,8 +313,8 @@ namespace CAPIDesktop.Cgi
             environment["PATH_TRANSLATED"] = perlFile;
             environment["SCRIPT_FILENAME"] = perlFile;
             environment["LD_LIBRARY_PATH"] = libraryPath;
-            environment["PERL5LIB"] = perlllib;
-            environment["PERLLIB"] = perlllib;
+            environment["PERL5LIB"] = parentDirectory;
+            environment["PERLLIB"] = parentDirectory;
 
             // pass any query strings on to the CGI process
             if (context.Request.Uri.Query.Length > 0)
@@ -368,8 +368,7 @@ namespace CAPIDesktop.Cgi
                     standardOutputBuilder.AppendLine(args.Data);
                 } else
                 {
-                    var output = standardOutputBuilder.ToString();
-                    standardOutputTask.SetResult(output);
+                    standardOutputTask.SetResult(standardOutputBuilder.ToString());
                 }
             };
 
@@ -388,8 +387,7 @@ namespace CAPIDesktop.Cgi
                     standardErrorBuilder.AppendLine(args.Data);
                 } else
                 {
-                    var output = standardErrorBuilder.ToString();
-                    standardErrorTask.SetResult(output);
+                    standardErrorTask.SetResult(standardErrorBuilder.ToString());
                 }
             };
 

@@ -188,14 +188,14 @@ namespace CAPIDesktop.Cordova
                         if (syncArgs != null)
                         {
 
-                            var apiTasksToSchedule = _taskGenerator.CreateSyncStudyTask(callbackKey, syncArgs.SurveyId) as SyncStudyTask;
-                            if (apiTasksToSchedule == null)
+                            var syncTask = _taskGenerator.CreateSyncStudyTask(callbackKey, syncArgs.SurveyId) as SyncStudyTask;
+                            if (syncTask == null)
                                 throw new InvalidOperationException("ITaskGenerator.CreateSyncStudyTask did not return a SyncStudyTask instance!");
                             // A sync for the same study that is already running or queued is not
                             // scheduled again. The new request's callback then gets no reply from
                             // a sync.
-                            if (HasTask(t => t is SyncStudyTask sync && sync.StudyId == apiTasksToSchedule.StudyId) == false)
-                                ScheduleTask(apiTasksToSchedule);
+                            if (HasTask(t => t is SyncStudyTask sync && sync.StudyId == syncTask.StudyId) == false)
+                                ScheduleTask(syncTask);
                         }
                         break;
 

@@ -102,7 +102,7 @@ namespace CAPIDesktop.Forms
                 catch (Exception e)
                 {
                     CapiTrace.WriteError(e, "Error getting location.");
-                    var error = new { code = 2, message = "An error occurred getting location." };
+                    var error = new { code = (int)PositionErrorCode.PositionUnavailable, message = "An error occurred getting location." };
                     InvokeResult(callbackKey, false, error);
                 }
             });
@@ -110,7 +110,7 @@ namespace CAPIDesktop.Forms
 
         private void InvokeResult(string callbackKey, bool isSuccess, object result)
         {
-            var jsonSerializedPositionOrError = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+            var jsonSerializedPositionOrError = JsonConvert.SerializeObject(result);
             // The JSON is passed inside a single-quoted string argument, its backslashes and quotes
             // escaped, so the page receives text that it has to parse itself.
             var jsCallbackFunction = $"BrasatecGeolocation.CallbackFromCs('{callbackKey}', {(isSuccess ? "true" : "false")}, '{jsonSerializedPositionOrError.Replace("\\", "\\\\").Replace("'", "\\'")}');";
@@ -123,7 +123,7 @@ namespace CAPIDesktop.Forms
         {
             // AddFontFile throws if the file is missing, and Single throws unless the file holds
             // exactly one family.
-            var localPath = Path.Combine(new[] { context.PathsProvider.AppUiDirectory, "font-awesome-4.4.0", "fonts", "FontAwesome-webfont.ttf" });
+            var localPath = Path.Combine(context.PathsProvider.AppUiDirectory, "font-awesome-4.4.0", "fonts", "FontAwesome-webfont.ttf");
             fontCollection = new PrivateFontCollection();
             fontCollection.AddFontFile(localPath);
             fontFamily = fontCollection.Families.Single();
@@ -222,8 +222,7 @@ namespace CAPIDesktop.Forms
                 // When the call fails, only the returned error text is logged, not the entries.
                 if (logs.IsSuccess)
                 {
-                    var errorLogs = logs.Items;
-                    foreach (var errorLog in errorLogs)
+                    foreach (var errorLog in logs.Items)
                         CapiTrace.WriteError($"Survey closing - error API log entry: {errorLog}");
                 }
                 else

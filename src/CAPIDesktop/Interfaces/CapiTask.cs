@@ -50,9 +50,9 @@ namespace CAPIDesktop.Interfaces
                     var uri = new Uri(e.Url);
                     // Takes the first label of the host as the project name, for example myproj
                     // from myproj.example.com.
-                    string projectLink = uri.Host.Split('.')[0];
+                    string projectName = uri.Host.Split('.')[0];
 
-                    errorMsg = $"The project <span class=\"sans_bold\">{projectLink}</span> cannot be found on the server. If this project is no longer needed, you may want to remove it from your device.";
+                    errorMsg = $"The project <span class=\"sans_bold\">{projectName}</span> cannot be found on the server. If this project is no longer needed, you may want to remove it from your device.";
                 }
 
                 CapiTrace.WriteError(e, errorMsg);
@@ -60,7 +60,7 @@ namespace CAPIDesktop.Interfaces
             }
             catch (RestHandlerException e)
             {
-                CapiTrace.WriteError(e, $"Task failed while communicating with the project server.");
+                CapiTrace.WriteError(e, "Task failed while communicating with the project server.");
                 capiBridge.SendError(CallbackKey, e.Message);
             }
             catch (VerifyPasswordException)

@@ -108,7 +108,7 @@ namespace CAPIDesktop.Utils
 
         public string GetCapiUrl(Uri uri)
         {
-            return uri.Scheme + "://" + uri.Authority + "/capi.pl";
+            return uri.Scheme + "://" + uri.Authority + "/" + UtilConstants.CapiPerlFile;
         }
 
         /// <summary>

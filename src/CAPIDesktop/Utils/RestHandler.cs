@@ -230,9 +230,9 @@ namespace CAPIDesktop.Utils
             // NetworkStream.
             HttpClient httpClient = null;
             HttpResponseMessage response = null;
-            // success means "dispose the client and the response here". It stays false only on the
+            // disposeHere means "dispose the client and the response here". It stays false only on the
             // path that hands them to NetworkStream.
-            var success = false;
+            var disposeHere = false;
             try
             {
                 var uri = new Uri(url);
@@ -252,19 +252,19 @@ namespace CAPIDesktop.Utils
 
                 if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
                 {
-                    success = true;
+                    disposeHere = true;
                     throw new RestHandlerException("Unable to connect through system proxy or the proxy settings are incorrect.");
                 }
 
                 if (response.StatusCode == HttpStatusCode.NotFound)
                 {
-                    success = true;
+                    disposeHere = true;
                     throw new HttpNotFoundException(url);
                 }
 
                 if (!response.IsSuccessStatusCode)
                 {
-                    success = true;
+                    disposeHere = true;
                     throw new RestHandlerException($"The connection to {uri.Scheme}://{uri.Host} returned ({(int)response.StatusCode}) {response.ReasonPhrase}", url, requestBody.ToString());
                 }
 
@@ -273,7 +273,7 @@ namespace CAPIDesktop.Utils
                 // the file.
                 if (responseMediaType == UtilConstants.JsonContentType || responseMediaType == UtilConstants.JsonContentTypeUtf8)
                 {
-                    success = true;
+                    disposeHere = true;
                     var failedResult = await response.Content.ReadAsAsync<ApiResponse>().ConfigureAwait(false);
                     throw new RestHandlerException($"The server returned the following error message: {failedResult.Error}", url, requestBody.ToString());
                 }
@@ -288,13 +288,13 @@ namespace CAPIDesktop.Utils
                     return new NetworkStream(httpClient, response, stream);
                 }
 
-                success = true;
+                disposeHere = true;
 
                 throw new RestHandlerException($"The connection returned an unexpected content type {responseMediaType}.");
             }
             catch (HttpRequestException wex)
             {
-                success = true;
+                disposeHere = true;
                 if (wex.InnerException is WebException webEx &&
                     webEx.Status == WebExceptionStatus.NameResolutionFailure)
                 {
@@ -305,17 +305,17 @@ namespace CAPIDesktop.Utils
             }
             catch (TaskCanceledException)
             {
-                success = true;
+                disposeHere = true;
                 throw new RestHandlerException("Connection timed out while communicating with the server.");
             }
             catch
             {
-                success = true;
+                disposeHere = true;
                 throw;
             }
             finally
             {
-                if (success)
+                if (disposeHere)
                 {
                     response?.Dispose();
                     httpClient?.Dispose();

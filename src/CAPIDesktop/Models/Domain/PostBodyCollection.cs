@@ -5,6 +5,7 @@ namespace CAPIDesktop.Models.Domain
     using System.Net.Http;
     using System.Net.Http.Headers;
     using System.Text;
+    using CAPIDesktop.Utils;
 
     /// <summary>
     /// Builds an application/x-www-form-urlencoded body; a key appears only once and pairs follow
@@ -51,7 +52,7 @@ namespace CAPIDesktop.Models.Domain
                            Headers =
                                {
                                    ContentType = new MediaTypeHeaderValue(
-                                       "application/x-www-form-urlencoded")
+                                       UtilConstants.FormUrlEncodedContentType)
                                }
                        };
         }

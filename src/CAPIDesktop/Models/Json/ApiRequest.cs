@@ -1,3 +1,4 @@
+using CAPIDesktop.Utils;
 using Newtonsoft.Json;
 
 namespace CAPIDesktop.Models.Json
@@ -15,7 +16,7 @@ namespace CAPIDesktop.Models.Json
         /// Getter-only, so every request reports version 3 and callers cannot change it.
         /// </summary>
         [JsonProperty(PropertyName = "api_version")]
-        public int ApiVersion { get; } = 3;
+        public int ApiVersion { get; } = UtilConstants.CapiApiVersion;
 
         [JsonProperty(PropertyName = "device_os")]
         public string DeviceOS { get; set; }

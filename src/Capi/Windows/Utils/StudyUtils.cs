@@ -42,9 +42,8 @@ namespace Capi.Windows.Utils
                         // Only the first line containing "Ver" counts, and anywhere on the line,
                         // case-sensitive; its last space-separated word must parse as a version or
                         // Version throws FormatException.
-                        var verValue = line.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Last();
-                        var version = new Version(verValue.Replace('_', '.'));
-                        return version;
+                        var verValue = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Last();
+                        return new Version(verValue.Replace('_', '.'));
                     }
                 }
             }
