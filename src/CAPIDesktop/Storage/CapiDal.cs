@@ -54,8 +54,7 @@ namespace CAPIDesktop.Storage {
         command.CommandText = "SELECT `id`, `project_link`, `project_name`, `study_server_path`, `study_name`, `last_sync`, `should_apply_changes`, `admin_username`, `admin_password`, `perl_files_version` FROM `studies`;";
         using (var reader = await command.ExecuteReaderTrueAsync().ConfigureAwait(false)) {
           while (await reader.ReadTrueAsync().ConfigureAwait(false)) {
-            var study = await LoadStudy(reader, context).ConfigureAwait(false);
-            results.Add(study);
+            results.Add(await LoadStudy(reader, context).ConfigureAwait(false));
           }
         }
       }
@@ -72,8 +71,7 @@ namespace CAPIDesktop.Storage {
 
         using (var reader = await command.ExecuteReaderTrueAsync().ConfigureAwait(false)) {
           while (await reader.ReadTrueAsync().ConfigureAwait(false)) {
-            var study = await LoadStudy(reader, context).ConfigureAwait(false);
-            results.Add(study);
+            results.Add(await LoadStudy(reader, context).ConfigureAwait(false));
           }
         }
       }
@@ -206,8 +204,7 @@ namespace CAPIDesktop.Storage {
 
         using (var reader = await command.ExecuteReaderTrueAsync().ConfigureAwait(false)) {
           while (await reader.ReadTrueAsync().ConfigureAwait(false)) {
-            var p = LoadProject(reader);
-            results.Add(p);
+            results.Add(LoadProject(reader));
           }
         }
       }

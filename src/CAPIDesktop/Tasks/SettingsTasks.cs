@@ -126,7 +126,7 @@ namespace CAPIDesktop.Tasks
         {
             CapiTrace.WriteInfo("Preparing to upload log file.");
 
-            var logFilePath = Path.Combine(context.PathsProvider.LogDirectory, "logs.log");
+            var logFilePath = Path.Combine(context.PathsProvider.LogDirectory, CapiTrace.LogFileName);
 
             try
             {
