@@ -47,7 +47,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App {
         /// </summary>
         public T WebViewInvoke<T>(Func<T> func) => Dispatcher.Invoke(func);
 
-        public void LaunchStudy(Models.Domain.Study study) {
+        public void LaunchStudy(Study study) {
             // ShowDialog blocks until the survey window closes, so the calling thread waits for
             // the whole survey session.
             Dispatcher.Invoke(() => {

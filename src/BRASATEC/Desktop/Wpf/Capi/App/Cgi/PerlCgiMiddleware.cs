@@ -15,7 +15,7 @@ using BRASATEC.Desktop.Wpf.Capi.App.Utils;
 namespace BRASATEC.Desktop.Wpf.Capi.App.Cgi
 {
     [ExcludeFromCodeCoverage]
-    class PerlCgiMiddleware : Microsoft.Owin.OwinMiddleware
+    class PerlCgiMiddleware : OwinMiddleware
     {
         // Survey Perl files at or above this version receive their paths encoded for Perl.
         private static readonly Version _minimumVersionToEncodeStrings = new Version("9.1.2");
@@ -27,7 +27,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Cgi
         private readonly string _perlExePath;
 
         public PerlCgiMiddleware(
-            Microsoft.Owin.OwinMiddleware next,
+            OwinMiddleware next,
             IContext capiContext,
             IStudyDal studyDal)
             : base(next)
@@ -136,7 +136,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Cgi
                 // The original header text is passed on, so the script reads the same byte count
                 // the client declared.
                 info.Environment["CONTENT_LENGTH"] = contentLengthHeader;
-                info.Environment["CONTENT_TYPE"] = "application/x-www-form-urlencoded";
+                info.Environment["CONTENT_TYPE"] = UtilConstants.FormUrlEncodedContentType;
 
                 var (process, awaitableStandardOutput, awaitableStandardError) = BootstrapProcess(info);
 
@@ -194,11 +194,11 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Cgi
 
             // Lines were rejoined with AppendLine, which is "\r\n" on Windows, so splitting on
             // "\r\n" recovers them.
-            var headers = standardOutput.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            var outputLines = standardOutput.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             int blankLines = 0;
             int index = 0;
             // Write headers
-            foreach (var header in headers)
+            foreach (var header in outputLines)
             {
                 // The loop breaks only on the line after the second consecutive blank line. For
                 // example, "A: 1", "", "", "body" stops at "body" with index 3, so the body is
@@ -224,7 +224,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Cgi
                 }
             }
             // Trim also removes leading and trailing whitespace from the body content itself.
-            var body = string.Join("\r\n", headers.Skip(index)).Trim();
+            var body = string.Join("\r\n", outputLines.Skip(index)).Trim();
             // The status is always 200. A Status header printed by the script is copied only as a
             // response header.
             context.Response.StatusCode = 200;

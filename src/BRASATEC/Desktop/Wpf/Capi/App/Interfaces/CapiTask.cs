@@ -39,10 +39,10 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Interfaces
                 }
                 else
                 {
-                    var ps = new Uri(ex.Url);
+                    var uri = new Uri(ex.Url);
                     // The project name is taken as the first host label, e.g. "alpha.example.com"
                     // gives "alpha", and a host with no dot gives itself.
-                    var projectName = ps.Host.Split('.')[0];
+                    var projectName = uri.Host.Split('.')[0];
                     error = "The project <span class=\"sans_bold\">" + projectName + "</span> cannot be found on the server. If this project is no longer needed, you may want to remove it from your device.";
                 }
                 CapiTrace.WriteError(ex, error);

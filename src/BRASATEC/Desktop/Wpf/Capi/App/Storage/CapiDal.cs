@@ -88,8 +88,7 @@ internal class CapiDal : ICapiDal, IDisposable
             {
                 while (await reader.ReadTrueAsync().ConfigureAwait(false))
                 {
-                    var p = await LoadStudy(reader, context).ConfigureAwait(false);
-                    results.Add(p);
+                    results.Add(await LoadStudy(reader, context).ConfigureAwait(false));
                 }
             }
         }
@@ -113,8 +112,7 @@ internal class CapiDal : ICapiDal, IDisposable
             {
                 while (await reader.ReadTrueAsync().ConfigureAwait(false))
                 {
-                    var p = await LoadStudy(reader, context).ConfigureAwait(false);
-                    results.Add(p);
+                    results.Add(await LoadStudy(reader, context).ConfigureAwait(false));
                 }
             }
         }
@@ -151,7 +149,7 @@ internal class CapiDal : ICapiDal, IDisposable
         {
             // Stored as text, for example "1.2.3", and parsed back into a Version; text that is
             // not a valid version throws here.
-            result.SurveyPerlFilesVersion = new System.Version(reader.GetString(9));
+            result.SurveyPerlFilesVersion = new Version(reader.GetString(9));
         }
 
         // The local folder is derived rather than stored, for example
@@ -318,8 +316,7 @@ internal class CapiDal : ICapiDal, IDisposable
             {
                 while (await reader.ReadTrueAsync().ConfigureAwait(false))
                 {
-                    var p = LoadProject(reader);
-                    results.Add(p);
+                    results.Add(LoadProject(reader));
                 }
             }
         }
@@ -542,10 +539,10 @@ internal class CapiDal : ICapiDal, IDisposable
     {
         // The schema_versions table is created first because the upgrade path on later starts
         // reads every table's version from it.
-        await _dalMigrator.CreateAsync("schema_versions").ConfigureAwait(false);
-        await _dalMigrator.CreateAsync("studies").ConfigureAwait(false);
-        await _dalMigrator.CreateAsync("projects").ConfigureAwait(false);
-        await _dalMigrator.CreateAsync("settings").ConfigureAwait(false);
+        await _dalMigrator.CreateAsync(Names.SchemaVersionsName).ConfigureAwait(false);
+        await _dalMigrator.CreateAsync(Names.StudiesName).ConfigureAwait(false);
+        await _dalMigrator.CreateAsync(Names.ProjectsName).ConfigureAwait(false);
+        await _dalMigrator.CreateAsync(Names.SettingsName).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -571,13 +568,13 @@ internal class CapiDal : ICapiDal, IDisposable
 
                     switch (tableName)
                     {
-                        case "studies":
+                        case Names.StudiesName:
                             studiesVersion = reader.GetInt32(1);
                             break;
-                        case "projects":
+                        case Names.ProjectsName:
                             projectsVersion = reader.GetInt32(1);
                             break;
-                        case "settings":
+                        case Names.SettingsName:
                             settingsVersion = reader.GetInt32(1);
                             break;
                         default:
@@ -602,8 +599,8 @@ internal class CapiDal : ICapiDal, IDisposable
 
         // Each table is migrated from its own stored version, one table after another in this
         // order.
-        await _dalMigrator.UpdateAsync("studies", studiesVersion).ConfigureAwait(false);
-        await _dalMigrator.UpdateAsync("projects", projectsVersion).ConfigureAwait(false);
-        await _dalMigrator.UpdateAsync("settings", settingsVersion).ConfigureAwait(false);
+        await _dalMigrator.UpdateAsync(Names.StudiesName, studiesVersion).ConfigureAwait(false);
+        await _dalMigrator.UpdateAsync(Names.ProjectsName, projectsVersion).ConfigureAwait(false);
+        await _dalMigrator.UpdateAsync(Names.SettingsName, settingsVersion).ConfigureAwait(false);
     }
 }

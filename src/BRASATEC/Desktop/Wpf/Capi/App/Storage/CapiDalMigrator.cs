@@ -30,8 +30,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             // Adding "schema_versions" info
             TableMigrationInfo schemaVersionsInfo = new TableMigrationInfo()
             {
-                TableName = "schema_versions",
-                LatestVersion = 1,
+                TableName = Names.SchemaVersionsName,
+                LatestVersion = Names.SchemaVersionsLatestVersion,
                 CreateAction = CreateSchemaVersions
             };
             // schema_versions must be in the list before the others are created, because every
@@ -41,8 +41,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             // Adding "studies" info
             TableMigrationInfo studiesInfo = new TableMigrationInfo()
             {
-                TableName = "studies",
-                LatestVersion = 4,
+                TableName = Names.StudiesName,
+                LatestVersion = Names.StudiesLatestVersion,
                 CreateAction = CreateStudies
             };
             // Each migration targets one version only and is chosen when its Version is above the
@@ -55,8 +55,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             // Adding "projects" info
             TableMigrationInfo projectsInfo = new TableMigrationInfo()
             {
-                TableName = "projects",
-                LatestVersion = 2,
+                TableName = Names.ProjectsName,
+                LatestVersion = Names.ProjectsLatestVersion,
                 CreateAction = CreateProjects
             };
             projectsInfo.Migrations.Add(new TableMigration() { Version = 2, MigrationAction = MigrateProjectsV1ToV2 });
@@ -65,8 +65,8 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             // Adding "settings" info
             TableMigrationInfo settingsInfo = new TableMigrationInfo()
             {
-                TableName = "settings",
-                LatestVersion = 2,
+                TableName = Names.SettingsName,
+                LatestVersion = Names.SettingsLatestVersion,
                 CreateAction = CreateSettings
             };
             settingsInfo.Migrations.Add(new TableMigration() { Version = 2, MigrationAction = MigrateSettingsV1ToV2 });
@@ -158,11 +158,11 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             using (SQLiteCommand command = connection.CreateCommand())
             {
                 command.CommandText = "INSERT INTO `schema_versions` (`table_name`, `schema_version`) VALUES (@table_name, @schema_version);";
-                command.Parameters.AddWithValue("@table_name", "studies");
+                command.Parameters.AddWithValue("@table_name", Names.StudiesName);
                 // A newly created table is recorded straight at its latest version, so it never
                 // goes through the migrations. This number must match LatestVersion and the CREATE
                 // statement must match the layout the migrations produce.
-                command.Parameters.AddWithValue("@schema_version", 4);
+                command.Parameters.AddWithValue("@schema_version", Names.StudiesLatestVersion);
                 await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
             }
         }
@@ -190,7 +190,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
                 {
                     command.CommandText = "UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     command.Parameters.AddWithValue("@schema_version", 2);
-                    command.Parameters.AddWithValue("@table_name", "studies");
+                    command.Parameters.AddWithValue("@table_name", Names.StudiesName);
                     await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
@@ -216,7 +216,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
                 {
                     command.CommandText = "UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     command.Parameters.AddWithValue("@schema_version", 3);
-                    command.Parameters.AddWithValue("@table_name", "studies");
+                    command.Parameters.AddWithValue("@table_name", Names.StudiesName);
                     await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
@@ -300,7 +300,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
                 {
                     command.CommandText = "UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     command.Parameters.AddWithValue("@schema_version", 4);
-                    command.Parameters.AddWithValue("@table_name", "studies");
+                    command.Parameters.AddWithValue("@table_name", Names.StudiesName);
                     await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
@@ -319,9 +319,9 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             using (SQLiteCommand command = connection.CreateCommand())
             {
                 command.CommandText = "INSERT INTO `schema_versions` (`table_name`, `schema_version`) VALUES (@table_name, @schema_version);";
-                command.Parameters.AddWithValue("@table_name", "projects");
+                command.Parameters.AddWithValue("@table_name", Names.ProjectsName);
                 // The recorded version must stay equal to projectsInfo.LatestVersion.
-                command.Parameters.AddWithValue("@schema_version", 2);
+                command.Parameters.AddWithValue("@schema_version", Names.ProjectsLatestVersion);
                 await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
             }
         }
@@ -347,7 +347,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
                 {
                     command.CommandText = "UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     command.Parameters.AddWithValue("@schema_version", 2);
-                    command.Parameters.AddWithValue("@table_name", "projects");
+                    command.Parameters.AddWithValue("@table_name", Names.ProjectsName);
                     await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 
@@ -368,9 +368,9 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
             using (SQLiteCommand command = connection.CreateCommand())
             {
                 command.CommandText = "INSERT INTO `schema_versions` (`table_name`, `schema_version`) VALUES (@table_name, @schema_version);";
-                command.Parameters.AddWithValue("@table_name", "settings");
+                command.Parameters.AddWithValue("@table_name", Names.SettingsName);
                 // The recorded version must stay equal to settingsInfo.LatestVersion.
-                command.Parameters.AddWithValue("@schema_version", 2);
+                command.Parameters.AddWithValue("@schema_version", Names.SettingsLatestVersion);
                 await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
             }
         }
@@ -393,7 +393,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Storage
                 {
                     command.CommandText = "UPDATE `schema_versions` SET `schema_version` = @schema_version WHERE `table_name` = @table_name;";
                     command.Parameters.AddWithValue("@schema_version", 2);
-                    command.Parameters.AddWithValue("@table_name", "settings");
+                    command.Parameters.AddWithValue("@table_name", Names.SettingsName);
                     await command.ExecuteNonQueryTrueAsync(CommandBehavior.Default).ConfigureAwait(false);
                 }
 

@@ -41,7 +41,7 @@ internal class LoadProjectTask : CapiTask
 
     protected override async Task Run()
     {
-        if (!Utils.InternetServices.IsInternetAvailable)
+        if (!InternetServices.IsInternetAvailable)
         {
             CapiBridge.SendError(CallbackKey, "Cannot reach the hosting servers. Please connect to the internet and try again.");
             return;
@@ -93,25 +93,25 @@ internal class LoadProjectTask : CapiTask
         // "verify_password" and IsMatch false.
         var result = await _restHandler.PostApiCall<VerifyPasswordApiRequest, VerifyPasswordApiResponse>(url, apiRequest, false).ConfigureAwait(false);
 
-        var project = new LoadProjectResult();
+        var loadProjectResult = new LoadProjectResult();
 
         // Only ask for password if we didn't give the password as a querystring
         if (result.Action == "verify_password" && !result.IsMatch)
         {
             // Nothing is saved in this branch. ProjectPasswordTask saves the project once the
             // server accepts a password.
-            project.EnterPassword = true;
+            loadProjectResult.EnterPassword = true;
         }
         else
         {
             // The studies check runs before the save, so if it throws, the project is not stored.
-            project.ProjectHasStudies = await CheckIfProjectHasStudies(url, validUrl.AbsolutePath).ConfigureAwait(false);
+            loadProjectResult.ProjectHasStudies = await CheckIfProjectHasStudies(url, validUrl.AbsolutePath).ConfigureAwait(false);
 
             var cleanProject = new Project { Link = ProjectLink };
             await _capiDal.SaveProjectAsync(cleanProject).ConfigureAwait(false);
         }
 
-        CapiBridge.SendValue(CallbackKey, project);
+        CapiBridge.SendValue(CallbackKey, loadProjectResult);
     }
 
     private async Task<bool> CheckIfProjectHasStudies(string url, string subDirectory)

@@ -60,10 +60,10 @@ internal class ProjectPasswordTask : CapiTask
                              };
         var result = await _restHandler.PostApiCall<VerifyPasswordApiRequest, VerifyPasswordApiResponse>(url, apiRequest, false).ConfigureAwait(false);
 
-        var project = new LoadProjectResult();
+        var loadProjectResult = new LoadProjectResult();
         if (result.Action == "verify_password" && !result.IsMatch)
         {
-            project.InvalidPassword = true;
+            loadProjectResult.InvalidPassword = true;
         }
         else
         {
@@ -71,7 +71,7 @@ internal class ProjectPasswordTask : CapiTask
             // only verified before saving.
             if (IsProjectLoad)
             {
-                project.ProjectHasStudies = await CheckIfProjectHasStudies(url, validUrl.AbsolutePath).ConfigureAwait(false);
+                loadProjectResult.ProjectHasStudies = await CheckIfProjectHasStudies(url, validUrl.AbsolutePath).ConfigureAwait(false);
             }
 
             var dbProject = new Project
@@ -84,7 +84,7 @@ internal class ProjectPasswordTask : CapiTask
             await _capiDal.SaveProjectAsync(dbProject).ConfigureAwait(false);
         }
 
-        CapiBridge.SendValue(CallbackKey, project);
+        CapiBridge.SendValue(CallbackKey, loadProjectResult);
     }
 
     private async Task<bool> CheckIfProjectHasStudies(string url, string subDirectory)

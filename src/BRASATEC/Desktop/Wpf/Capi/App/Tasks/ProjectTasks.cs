@@ -63,10 +63,10 @@ internal class ProjectTasks : IProjectTasks
     {
         try
         {
-            var allStudies = await _capiDal.GetStudyCountForProjectLink(projectLink).ConfigureAwait(false);
+            var studyCount = await _capiDal.GetStudyCountForProjectLink(projectLink).ConfigureAwait(false);
             // Only a project with no studies at all is deleted at once, and the projects page is
             // then reinitialized.
-            if (allStudies == 0)
+            if (studyCount == 0)
             {
                 await _capiDal.DeleteProjectAsync(projectLink).ConfigureAwait(false);
                 _capiBridge.ExecuteScript("InitializeProjectsPage();");

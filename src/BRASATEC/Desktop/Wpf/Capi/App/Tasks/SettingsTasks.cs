@@ -107,7 +107,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
             CapiTrace.WriteInfo("Preparing to upload log file.");
             // Only this single file is uploaded and truncated; any other files in the log
             // directory are left alone.
-            var logFilePath = Path.Combine(_context.PathsProvider.LogDirectory, "logs.log");
+            var logFilePath = Path.Combine(_context.PathsProvider.LogDirectory, CapiTrace.LogFileName);
 
             try
             {
@@ -182,18 +182,18 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
 
             // Removing the backslash turns a root such as C:\ into C:, which DriveInfo accepts and
             // which reads better in the message.
-            var rawDriveAndSize = Path.GetPathRoot(_context.PathsProvider.HomeDirectory).Replace("\\", "");
-            var drive = new DriveInfo(rawDriveAndSize);
+            var driveName = Path.GetPathRoot(_context.PathsProvider.HomeDirectory).Replace("\\", "");
+            var drive = new DriveInfo(driveName);
             var sizes = new[] { "B", "KB", "MB", "GB", "TB", "PB", "EB", "ZB", "YB", "BB" };
-            var size = 0;
+            var sizeIndex = 0;
             long space = drive.AvailableFreeSpace;
             // Divides by 1024 until the value is under 1024 or the last unit is reached; for
             // example 5,368,709,120 bytes becomes 5 GB. Integer division drops the remainder, so
             // 1.9 GB shows as 1 GB.
-            for (; space >= 1024 && size + 1 < sizes.Length; ++size, space /= 1024)
+            for (; space >= 1024 && sizeIndex + 1 < sizes.Length; ++sizeIndex, space /= 1024)
             {
             }
-            var free = $"{space} {sizes[size]} on {rawDriveAndSize} drive";
+            var free = $"{space} {sizes[sizeIndex]} on {driveName} drive";
 
             return new AboutDeviceInfo()
             {

@@ -60,12 +60,12 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
                     // sub directory before its call.
                     requestBody.Password = project.Password;
                     requestBody.SubDirectory = project.SubDirectory;
-                    var path = _context.GetCapiUrl(project.LinkUri);
+                    var url = _context.GetCapiUrl(project.LinkUri);
 
                     ListStudiesApiResponse response = null;
                     try
                     {
-                        response = await _restHandler.PostApiCall<ListStudiesApiRequest, ListStudiesApiResponse>(path, requestBody, true).ConfigureAwait(false);
+                        response = await _restHandler.PostApiCall<ListStudiesApiRequest, ListStudiesApiResponse>(url, requestBody, true).ConfigureAwait(false);
                     }
                     catch (VerifyPasswordException)
                     {
@@ -79,13 +79,13 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Tasks
                     // links reporting the same name share one local group.
                     if (projectStudiesMap.TryGetValue(response.ProjectName, out var studiesMap))
                     {
-                        var foundProject = await PrepareExistingProject(response, studiesMap, project).ConfigureAwait(false);
-                        results.AddRange(foundProject);
+                        var projectResults = await PrepareExistingProject(response, studiesMap, project).ConfigureAwait(false);
+                        results.AddRange(projectResults);
                     }
                     else
                     {
-                        var foundProject = await PrepareNewProject(response, project).ConfigureAwait(false);
-                        results.AddRange(foundProject);
+                        var projectResults = await PrepareNewProject(response, project).ConfigureAwait(false);
+                        results.AddRange(projectResults);
                     }
                 }
 

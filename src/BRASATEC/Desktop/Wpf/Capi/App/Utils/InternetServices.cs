@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using NetworkInformation = System.Net.NetworkInformation;
 
 namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
 {
@@ -39,7 +38,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                     using (var pingSender = new Ping())
                     {
                         var reply = pingSender.Send("1.loadbalancerproduction.northwindsurveylabs.example");
-                        if (reply.Status != NetworkInformation.IPStatus.Success)
+                        if (reply.Status != IPStatus.Success)
                         {
                             return false;
                         }

@@ -25,14 +25,14 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                 Port = ((System.Net.IPEndPoint)sock.LocalEndpoint).Port;
             }
             catch (Exception ex) {
-                CapiTrace.WriteError(ex, $"Failed to create a TcpListener in order to find a free port. Using the default port.");
+                CapiTrace.WriteError(ex, "Failed to create a TcpListener in order to find a free port. Using the default port.");
                 Port = DefaultPort;
             }
             finally {
                 try{
                     sock?.Stop();
                 } catch (Exception ex) {
-                    CapiTrace.WriteError(ex, $"Could not stop the TcpListener used to find an unused port. Using the default port.");
+                    CapiTrace.WriteError(ex, "Could not stop the TcpListener used to find an unused port. Using the default port.");
                     Port = DefaultPort;
                 }
             }

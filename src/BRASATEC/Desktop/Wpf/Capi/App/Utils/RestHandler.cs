@@ -51,7 +51,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                     }
 
                     var contentType = response.Content.Headers.ContentType?.MediaType;
-                    if (contentType != "application/json" && contentType != "application/json; charset=utf-8") {
+                    if (contentType != UtilConstants.JsonContentType && contentType != UtilConstants.JsonContentTypeUtf8) {
                         throw new RestHandlerException("The device's admin module returned an unexpected content type " + contentType + ".");
                     }
                                                                       
@@ -130,7 +130,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                         }
                         
                         var contentType = response.Content.Headers.ContentType?.MediaType;
-                        if (contentType != "application/json" && contentType != "application/json; charset=utf-8") {
+                        if (contentType != UtilConstants.JsonContentType && contentType != UtilConstants.JsonContentTypeUtf8) {
                             throw new RestHandlerException("The connection returned an unexpected content type " + contentType + ".");
                         }
                                                                           
@@ -242,14 +242,14 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Utils
                     var contentType = response.Content.Headers.ContentType?.MediaType;
                     // On this endpoint JSON always means an error reply. Only
                     // application/octet-stream is a successful download.
-                    if (contentType == "application/json" || contentType == "application/json; charset=utf-8")
+                    if (contentType == UtilConstants.JsonContentType || contentType == UtilConstants.JsonContentTypeUtf8)
                     {
                         // Read response and cast to selected Response object
                         var apiResponse = await response.Content.ReadAsAsync<ApiResponse>().ConfigureAwait(false);
                         httpClient.Dispose();
                         throw new RestHandlerException("The server returned the following error message: " + apiResponse.Error, url, requestBody.ToString());
                     }
-                    else if (contentType == "application/octet-stream") 
+                    else if (contentType == UtilConstants.OctetStreamContentType) 
                     {
                         var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                         stream.ReadTimeout = (int)UtilConstants.WebDownloadTimeout.TotalMilliseconds;

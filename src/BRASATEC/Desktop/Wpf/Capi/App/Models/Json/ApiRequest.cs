@@ -1,5 +1,6 @@
 namespace BRASATEC.Desktop.Wpf.Capi.App.Models.Json
 {
+    using BRASATEC.Desktop.Wpf.Capi.App.Utils;
     using Newtonsoft.Json;
     using System.Diagnostics.CodeAnalysis;
 
@@ -21,7 +22,7 @@ namespace BRASATEC.Desktop.Wpf.Capi.App.Models.Json
         /// callers.
         /// </summary>
         [JsonProperty(PropertyName = "api_version")]
-        public int ApiVersion { get; } = 3;
+        public int ApiVersion { get; } = UtilConstants.CapiApiVersion;
 
         /// <summary>
         /// Omitted from the JSON entirely when null, rather than sent as null.
